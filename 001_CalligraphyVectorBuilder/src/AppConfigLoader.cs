@@ -1,0 +1,7 @@
+namespace CalligraphyVectorBuilder
+{
+internal static class AppConfigLoader
+{
+	private static readonly char[] LineSeparators;
+}
+}

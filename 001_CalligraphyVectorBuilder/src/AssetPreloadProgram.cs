@@ -1,0 +1,6 @@
+namespace CalligraphyVectorBuilder
+{
+internal sealed class AssetPreloadProgram
+{
+}
+}

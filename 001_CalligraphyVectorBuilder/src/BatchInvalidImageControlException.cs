@@ -1,0 +1,8 @@
+using System;
+namespace CalligraphyVectorBuilder
+{
+public sealed class BatchInvalidImageControlException : Exception
+{
+	public bool Skipped { get; }
+}
+}

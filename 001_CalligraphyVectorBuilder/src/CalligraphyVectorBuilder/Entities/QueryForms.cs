@@ -1,0 +1,14 @@
+namespace CalligraphyVectorBuilder;
+
+enum PreprocessMode
+{
+    TransparentBackground,
+    LightGrayPixels
+}
+
+enum TypographyPreviewItemKind
+{
+    Glyph,
+    Blank,
+    NewLine
+}

@@ -1,0 +1,3 @@
+namespace CalligraphyVectorBuilder;
+
+internal readonly record struct ContourSegment(Direction Direction, int RunLength);
