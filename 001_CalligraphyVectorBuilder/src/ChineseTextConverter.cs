@@ -25,14 +25,14 @@ internal static class ChineseTextConverter
             return text;
         }
 
-        var length = LCMapStringEx("zh-CN", LcmapSimplifiedChinese, text, text.Length, null, 0, nint.Zero, nint.Zero, nint.Zero);
+        var length = LCMapStringEx("zh-CN", LcmapSimplifiedChinese, text, text.Length, null, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
         if (length <= 0)
         {
             return text;
         }
 
         var destination = new char[length];
-        var result = LCMapStringEx("zh-CN", LcmapSimplifiedChinese, text, text.Length, destination, destination.Length, nint.Zero, nint.Zero, nint.Zero);
+        var result = LCMapStringEx("zh-CN", LcmapSimplifiedChinese, text, text.Length, destination, destination.Length, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
         return result > 0 ? new string(destination, 0, result) : text;
     }
 }

@@ -5,37 +5,6 @@ using System.Net.Http;
 using System.Text.Json;
 namespace CalligraphyVectorBuilder
 {
-internal sealed class BuilderOptions
-{
-	private static readonly string[] ConfigSearchRoots;
-	public string ParsedInputCsvPath { get; }
-	public string SourceDirectory { get; }
-	public string WorkDirectory { get; }
-	public string ShardCacheDirectory { get; }
-	public string OutputDirectory { get; }
-	public string UploadDirectory { get; }
-	public string InputCsvPath { get; }
-	public byte BlackThreshold { get; }
-	public string AttachTestJsonDirectory { get; }
-	public string GrayFilledDirectory { get; }
-	public string TransparentFilledDirectory { get; }
-	public string UploadConfigPath { get; }
-	public string TitleRootPath { get; }
-	public string VectorJsonDirectory { get; }
-	public string VectorEventLogPath { get; }
-	public int TransparentGridOutputLimit { get; }
-	public static string DefaultInputCsvPath { get; }
-	public static string DefaultWorkDirectory { get; }
-	public static string DefaultSourceDirectory { get; }
-	public static string AigcConfigPath { get; }
-	public static string AigcIdentificationConfigPath { get; }
-	public static string AigcLogPath { get; }
-	public static string UpdateConfigPath { get; }
-	public static string UpdateLogPath { get; }
-	public static string UpdaterHelperPath { get; }
-	public static string VectorDatabaseConfigPath { get; }
-	public static string VectorDatabaseLogPath { get; }
-}
 internal static class CompositionWorkflow
 {
 	private readonly struct FontImageState

@@ -355,7 +355,7 @@ internal sealed class PreviewWindow : Form
 		}
 		else if (_refreshRequested)
 		{
-			action = BatchAction.Refresh;
+			action = BatchAction.RefreshCache;
 		}
 		else if (_tempCopyRequested)
 		{
@@ -367,7 +367,7 @@ internal sealed class PreviewWindow : Form
 		}
 		else if (_addMissingRequested)
 		{
-			action = BatchAction.AddMissing;
+			action = BatchAction.AddMissingGlyph;
 		}
 		else if (_checkUpdateRequested)
 		{
@@ -375,11 +375,11 @@ internal sealed class PreviewWindow : Form
 		}
 		else if (_uploadUpdateRequested)
 		{
-			action = BatchAction.UploadUpdate;
+			action = BatchAction.UploadUpdateFiles;
 		}
 		else if (_setDeadlineRequested)
 		{
-			action = BatchAction.SetDeadline;
+			action = BatchAction.SetVersionDeadline;
 		}
 		else
 		{

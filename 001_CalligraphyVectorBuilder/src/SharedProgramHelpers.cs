@@ -13,7 +13,7 @@ namespace CalligraphyVectorBuilder
 internal static class BitmapPaletteQuantizer
 {
 }
-internal static class BitmapFileLoader
+internal static partial class BitmapFileLoader
 {
 	public static class Constants
 	{

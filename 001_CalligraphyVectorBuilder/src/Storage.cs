@@ -10,6 +10,9 @@ using System.Text.Json;
 using System.Windows.Forms;
 namespace CalligraphyVectorBuilder
 {
+internal enum VectorEventMode
+{
+}
 internal sealed class AsyncSourceImageScanner
 {
 }

@@ -5,6 +5,12 @@ using System.Security.Cryptography;
 using System.Text.Json;
 namespace CalligraphyVectorBuilder
 {
+internal enum TransparencyPresentation
+{
+}
+internal enum PresentationMode
+{
+}
 internal static class GenerationHashPolicy
 {
 }

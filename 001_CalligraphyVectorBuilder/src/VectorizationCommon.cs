@@ -3,6 +3,9 @@ using System.Text.Json;
 using System.Windows.Forms;
 namespace CalligraphyVectorBuilder
 {
+internal enum SigosImagePresentationMode
+{
+}
 internal sealed class AssetPreloadEntry
 {
 	public int imageNumber { get; set; }

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization.Metadata;
 using System.Globalization;
@@ -199,7 +200,7 @@ internal static class AiSegmentationParser
             if (wrote) builder.Append(',');
             wrote = true;
             builder.Append("{\"text\":\"")
-                   .Append(glyph.Replace("\\", "\\\\", StringComparison.Ordinal))
+                   .Append(glyph.Replace("\\", "\\\\"))
                    .Append("\",\"bbox\":[[")
                    .Append(FormatNumber(x1)).Append(',').Append(FormatNumber(y1)).Append("],[")
                    .Append(FormatNumber(x2)).Append(',').Append(FormatNumber(y2)).Append("]]}");
@@ -235,16 +236,16 @@ internal static class AiSegmentationParser
         var cleaned = block;
         foreach (var symbol in StandardRemovedSymbols)
         {
-            cleaned = cleaned.Replace(symbol.ToString(), string.Empty, StringComparison.Ordinal);
+            cleaned = cleaned.Replace(symbol.ToString(), string.Empty);
         }
 
         foreach (var label in StandardLabelWords)
         {
-            cleaned = cleaned.Replace(label, string.Empty, StringComparison.OrdinalIgnoreCase);
+            cleaned = Regex.Replace(cleaned, Regex.Escape(label), string.Empty, RegexOptions.IgnoreCase);
         }
 
         var numbers = new List<float>();
-        foreach (var part in cleaned.Split(StandardSeparators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var part in cleaned.Split(StandardSeparators, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()))
         {
             if (float.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
             {
@@ -309,7 +310,7 @@ internal static class AiSegmentationParser
     private static string ExtractJson(string content)
     {
         if (string.IsNullOrWhiteSpace(content)) throw new InvalidOperationException("大模型没有返回任何内容。");
-        var cleaned = content.Replace("```json", string.Empty, StringComparison.OrdinalIgnoreCase).Replace("```", string.Empty, StringComparison.Ordinal);
+        var cleaned = Regex.Replace(content, "```json", string.Empty, RegexOptions.IgnoreCase).Replace("```", string.Empty);
 
         var arrayStart = cleaned.IndexOf('[');
         var arrayEnd = cleaned.LastIndexOf(']');

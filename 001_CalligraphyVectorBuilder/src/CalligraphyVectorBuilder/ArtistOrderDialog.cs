@@ -51,8 +51,7 @@ internal sealed class ArtistOrderDialog : Form
 
         _searchBox = new TextBox
         {
-            Dock = DockStyle.Top,
-            PlaceholderText = "搜索书法家（输入名字中的任意一个字）"
+            Dock = DockStyle.Top
         };
         _searchBox.TextChanged += (sender, args) => RefreshRightList();
 

@@ -107,7 +107,7 @@ internal static class LibraryBinReader
             }
             total += read;
         }
-        return total == want ? buffer : buffer[..total];
+        return total == want ? buffer : buffer.AsSpan(0, total).ToArray();
     }
 
     private static string[] ReadStringPool(byte[] data, long sectionOffset)

@@ -15,7 +15,7 @@ internal static class SampleBinarySerializer
 
     internal static int QuantizeBezierCoordinate(float value)
     {
-        return (int)MathF.Round(value * BezierCoordinateScale, MidpointRounding.AwayFromZero);
+        return (int)Math.Round(value * BezierCoordinateScale, MidpointRounding.AwayFromZero);
     }
 
     internal static float DequantizeBezierCoordinate(int value)

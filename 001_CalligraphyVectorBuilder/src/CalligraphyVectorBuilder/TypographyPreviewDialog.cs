@@ -623,8 +623,8 @@ internal sealed class TypographyPreviewDialog : Form
                 continue;
             }
 
-            using GraphicsPath? path = CreateItemPath(item, out float scale, out PointF offset);
-            if (path is null)
+            using GraphicsPath? itemPath = CreateItemPath(item, out float scale, out PointF offset);
+            if (itemPath is null)
             {
                 continue;
             }
@@ -637,7 +637,7 @@ internal sealed class TypographyPreviewDialog : Form
                 offset.Y,
                 scale,
                 strokeWidth,
-                BuildSvgPathData(path));
+                BuildSvgPathData(itemPath));
             _ = builder.AppendLine();
         }
 
@@ -725,13 +725,13 @@ internal sealed class TypographyPreviewDialog : Form
                 continue;
             }
 
-            using GraphicsPath? path = CreateItemPath(item, out float scale, out PointF offset);
-            if (path is null)
+            using GraphicsPath? itemPath = CreateItemPath(item, out float scale, out PointF offset);
+            if (itemPath is null)
             {
                 continue;
             }
 
-            using GraphicsPath flat = (GraphicsPath)path.Clone();
+            using GraphicsPath flat = (GraphicsPath)itemPath.Clone();
             flat.Flatten();
             AppendDxfPolylines(builder, flat, offset.X, offset.Y, scale, canvasHeight);
         }

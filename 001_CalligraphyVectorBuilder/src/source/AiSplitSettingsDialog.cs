@@ -158,14 +158,13 @@ internal sealed class AiSplitSettingsDialog : Form
     {
         using FolderBrowserDialog dialog = new FolderBrowserDialog
         {
-            Description = "选择输出文件夹",
-            UseDescriptionForTitle = true
+            Description = "选择输出文件夹"
         };
 
         string current = _outputDirectoryTextBox.Text.Trim();
         if (current.Length > 0 && Directory.Exists(current))
         {
-            dialog.InitialDirectory = current;
+            dialog.SelectedPath = current;
         }
 
         if (dialog.ShowDialog(this) == DialogResult.OK)

@@ -145,7 +145,7 @@ internal static class ApiClient
     }
 
     /// <summary>发送一次非交互请求（401 时不弹出登录窗口）。</summary>
-    public static T? RequestAnonymous<T>(HttpMethod method, string path, object? body) where T : class
+    public static T? RequestAnonymous<T>(HttpMethod method, string path, object? body = null) where T : class
     {
         return RequestJson<T>(method, path, body, false);
     }

@@ -6,7 +6,7 @@ using System.Threading;
 namespace CalligraphyVectorBuilder;
 
 /// <summary>读取图片文件并复制为内存位图，避免文件句柄继续被 GDI+ 占用。</summary>
-internal static class BitmapFileLoader
+internal static partial class BitmapFileLoader
 {
     /// <summary>共享读取图片文件，短暂占用时会有限重试。</summary>
     public static Bitmap Load(string path)
