@@ -87,7 +87,7 @@ internal static class SampleBinarySerializer
         }
     }
 
-    private static List<PointF> ReadBezierAnchors(BinaryReader reader, int anchorCount)
+    internal static List<PointF> ReadBezierAnchors(BinaryReader reader, int anchorCount)
     {
         List<PointF> anchors = new(anchorCount);
         int previousX = 0;
