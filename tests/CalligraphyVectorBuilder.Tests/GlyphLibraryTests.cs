@@ -136,6 +136,7 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
         Pump(() => status.Text.Contains("印刷体回退"));
 
         Assert.Contains("书法轮廓：4 幅", status.Text);
+        Assert.True(Field<RadioButton>(page, "_localSourceRadio").Checked && Field<Dictionary<string, RadioButton>>(page, "_fontButtons")["楷书"].Checked);
         Assert.Contains("印刷体回退：1 个字", status.Text);
         // 颜真卿 first, then the library's artists (未知 before 王羲之): the second and third 永 spread over 王羲之's two samples.
         Assert.Equal(["佚名", "王羲之", "颜真卿", "王羲之", "印刷体"], Captions(page));

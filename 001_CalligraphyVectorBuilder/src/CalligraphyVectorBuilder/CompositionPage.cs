@@ -76,8 +76,11 @@ namespace CalligraphyVectorBuilder
             if (!StartupMode.IsSimplified)
             {
                 fontPanel.Controls.Add(CreateFieldLabel("字库源："));
-                fontPanel.Controls.Add(_localSourceRadio);
-                fontPanel.Controls.Add(_remoteSourceRadio);
+                // 字库源单选放进自己的容器，免得与书体单选互斥。
+                var sourcePanel = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = Padding.Empty };
+                sourcePanel.Controls.Add(_localSourceRadio);
+                sourcePanel.Controls.Add(_remoteSourceRadio);
+                fontPanel.Controls.Add(sourcePanel);
             }
 
             _horizontalRadio = new RadioButton { Text = "横排", AutoSize = true, Margin = new Padding(0, 6, 12, 0) };
