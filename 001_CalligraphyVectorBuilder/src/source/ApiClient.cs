@@ -21,10 +21,10 @@ internal static class ApiClient
     private static ApiCredentials _credentials = ApiCredentials.Load();
     private static DateTime _suppressPromptUntil = DateTime.MinValue;
 
-    /// <summary>服务器地址（硬编码）。</summary>
+    /// <summary>服务器地址（硬编码；环境变量 SHUFA_API_BASE_URL 可另指）。</summary>
     public static string BaseUrl
     {
-        get { return "https://www.syletra.com/shufa-api"; }
+        get { return Environment.GetEnvironmentVariable("SHUFA_API_BASE_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://www.syletra.com/shufa-api"; }
     }
 
     /// <summary>当前已登录的用户名。</summary>
