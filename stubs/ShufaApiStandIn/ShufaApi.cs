@@ -294,7 +294,7 @@ internal sealed class ShufaApi
             _updates.Add(record);
             status = "inserted";
         }
-        else if (record.FileMd5 == md5 && record.FileVersion == version)
+        else if (record.FileMd5 == md5)
         {
             StandInServer.WriteJson(response, 200, new { status = "unchanged", md5 });
             return;
