@@ -13,8 +13,56 @@ namespace CalligraphyVectorBuilder
 internal enum VectorEventMode
 {
 }
+/// <summary>在工作线程中扫描图片目录（含各层子目录，扩展名与测试贝兹相同），按路径排序后解析为源图片信息，供窗口等待扫描时保持响应。</summary>
 internal sealed class AsyncSourceImageScanner
 {
+	private static readonly string[] ImageExtensions = { ".gif", ".png", ".bmp", ".jpg", ".jpeg", ".tif", ".tiff" };
+	private readonly string _rootDirectory;
+	private readonly bool _includeRootFiles;
+	/// <param name="rootDirectory">扫描的目录。</param>
+	/// <param name="includeRootFiles">是否包含直接位于该目录下的图片（此时该目录本身当作“字”目录解析）；源目录只收“字/文件”两层以下的图片。</param>
+	public AsyncSourceImageScanner(string rootDirectory, bool includeRootFiles)
+	{
+		string fullPath = Path.GetFullPath(rootDirectory);
+		string trimmed = fullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+		_rootDirectory = trimmed.Length == 0 || trimmed.EndsWith(":", StringComparison.Ordinal) ? fullPath : trimmed;
+		_includeRootFiles = includeRootFiles;
+	}
+	public Task<List<SourceImageInfo>> StartScan()
+	{
+		return Task.Run(Scan);
+	}
+	public List<SourceImageInfo> Scan()
+	{
+		if (!Directory.Exists(_rootDirectory))
+		{
+			throw new DirectoryNotFoundException("图片目录不存在：" + _rootDirectory);
+		}
+		List<string> files = Directory.EnumerateFiles(_rootDirectory, "*", SearchOption.AllDirectories)
+			.Where(IsImageFile)
+			.ToList();
+		// 断点续传按序号记录进度，顺序必须稳定。
+		files.Sort(StringComparer.OrdinalIgnoreCase);
+		string? parentDirectory = Path.GetDirectoryName(_rootDirectory);
+		var sources = new List<SourceImageInfo>(files.Count);
+		foreach (string file in files)
+		{
+			bool inRoot = string.Equals(Path.GetDirectoryName(file), _rootDirectory, StringComparison.OrdinalIgnoreCase);
+			if (!inRoot)
+			{
+				sources.Add(SourceImageInfo.Parse(_rootDirectory, file));
+			}
+			else if (_includeRootFiles && !string.IsNullOrEmpty(parentDirectory))
+			{
+				sources.Add(SourceImageInfo.Parse(parentDirectory, file));
+			}
+		}
+		return sources;
+	}
+	public static bool IsImageFile(string path)
+	{
+		return ImageExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
+	}
 }
 internal sealed class AttachModePlan
 {
