@@ -15,7 +15,7 @@ using System.Text.RegularExpressions;
 
 namespace ShufaApiStandIn;
 
-public static class VisionModelStandIn
+internal static class VisionModelStandIn
 {
     private static readonly Regex ImageDataUrl = new(@"data:image/[\w.+-]+;base64,([A-Za-z0-9+/=\\u]+)");
     private static readonly Regex ModelName = new("\"model\"\\s*:\\s*\"([^\"]*)\"");
