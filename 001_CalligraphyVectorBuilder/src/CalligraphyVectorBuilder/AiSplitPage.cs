@@ -156,6 +156,7 @@ internal sealed class AiSplitPage : UserControl
         _running = true;
         _startButton.Enabled = false;
         _settingsButton.Enabled = false;
+        ShowImage(null);
         _statusLabel.Text = $"正在请求大模型 {_settings.Model}，请稍候（最长等待 {_settings.TimeoutSeconds} 秒）…";
         try
         {
@@ -178,7 +179,7 @@ internal sealed class AiSplitPage : UserControl
         }
     }
 
-    private void ShowImage(Image image)
+    private void ShowImage(Image? image)
     {
         var old = _pictureBox.Image;
         _pictureBox.Image = image;
