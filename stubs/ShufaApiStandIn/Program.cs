@@ -1,7 +1,7 @@
 // Stand-in for the program's own server (the shufa-api behind ApiClient) and for the
 // OpenAI-style vision model the AI split tab calls. Command line entry point:
 //   mono ShufaApiStandIn.exe --port 5080 --data <folder> --user <name> --password <pw>
-// Binds to 127.0.0.1 only; stops on Enter or Ctrl+C.
+// Binds to 127.0.0.1 only; stops on Ctrl+C (or when killed).
 
 namespace ShufaApiStandIn;
 
@@ -41,14 +41,6 @@ internal static class Program
 
         using var stop = new ManualResetEvent(false);
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
-        new Thread(() =>
-        {
-            // Without a console (stdin closed or redirected from /dev/null) only Ctrl+C / kill stops it.
-            if (Console.In.ReadLine() != null)
-            {
-                stop.Set();
-            }
-        }) { IsBackground = true }.Start();
         stop.WaitOne();
         return 0;
     }
