@@ -384,6 +384,8 @@ internal sealed class DictionaryPage : UserControl
             _library = LibrarySourceSettings.Mode == LibrarySourceMode.Remote
                 ? RemoteLibrarySource.Load()
                 : VectorLibrary.Load(LibraryLocations.BezierDatabasePath);
+            // 远程库在首次取数时才连接服务器；先取一次总数，连不上时按载入失败提示，而不是在布局中抛出。
+            _ = _library.SampleCount;
             return true;
         }
         catch (Exception ex)
