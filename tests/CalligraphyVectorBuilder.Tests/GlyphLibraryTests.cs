@@ -3,6 +3,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using ShufaApiStandIn;
 using Xunit;
 
 namespace CalligraphyVectorBuilder.Tests;
@@ -12,6 +13,7 @@ namespace CalligraphyVectorBuilder.Tests;
 public sealed class GlyphLibraryFixture : IDisposable
 {
     private readonly string _previousDirectory = Environment.CurrentDirectory;
+    private readonly string? _previousBaseUrl = Environment.GetEnvironmentVariable("SHUFA_API_BASE_URL");
 
     public GlyphLibraryFixture()
     {
@@ -50,6 +52,7 @@ public sealed class GlyphLibraryFixture : IDisposable
     public void Dispose()
     {
         Environment.CurrentDirectory = _previousDirectory;
+        Environment.SetEnvironmentVariable("SHUFA_API_BASE_URL", _previousBaseUrl);
         try
         {
             Directory.Delete(Root, true);
@@ -241,6 +244,38 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
         {
             Assert.Equal(1f, other[0].Scale);
             Assert.True(Field<RadioButton>(dialog, "_verticalRadio").Checked);
+        }
+    }
+
+    [Fact]
+    public void LibrarySource_SwitchesToTheRemoteDatabase_WhoseSamplesDecodeAsTheLocalOnes()
+    {
+        using var server = new StandInServer(0, Path.Combine(_fixture.Root, "server"), "admin", "secret");
+        server.Start();
+        Environment.SetEnvironmentVariable("SHUFA_API_BASE_URL", server.ApiBaseUrl);
+        try
+        {
+            Assert.True(ApiClient.Login("admin", "secret", out string error), error);
+            LibraryUploader.Upload(LibraryLocations.BezierDatabasePath, VectorLibraryKind.Bezier, _ => { });
+            RemoteLibrarySource.Invalidate();
+            using Form form = Host(new DictionaryPage(), out DictionaryPage page);
+            Field<TextBox>(page, "_inputTextBox").Text = "永和";
+
+            Field<RadioButton>(page, "_remoteSourceRadio").Checked = true;
+
+            Assert.Equal(LibrarySourceMode.Remote, LibrarySourceSettings.Mode);
+            Assert.Equal("1", UiSettingsStore.Get("library.source", "0"));
+            Assert.Contains("已收录：5 幅", Field<Label>(page, "_statusLabel").Text);
+            IGlyphLibrary remote = RemoteLibrarySource.Load();
+            List<BezierRing> remoteRings = remote.ReadBezierRings(remote.Query("和", "楷书").Single(s => s.Artist == "颜真卿"));
+            List<BezierRing> localRings = _fixture.Library.ReadBezierRings(_fixture.Library.Query("和", "楷书").Single(s => s.Artist == "颜真卿"));
+            Assert.Equal(localRings.Select(r => (r.IsOuter, r.StartPoint, r.Segments.Count)), remoteRings.Select(r => (r.IsOuter, r.StartPoint, r.Segments.Count)));
+        }
+        finally
+        {
+            LibrarySourceSettings.Mode = LibrarySourceMode.Local;
+            RemoteLibrarySource.Invalidate();
+            Environment.SetEnvironmentVariable("SHUFA_API_BASE_URL", "http://127.0.0.1:9/shufa-api");
         }
     }
 
