@@ -3,65 +3,80 @@
 // A plain stand-in, no model: it decodes the image from the data URL in the chat message, finds the ink boxes
 // by the gaps in the dark-pixel projections (columns right to left, then the rows inside each column) and
 // answers them, in pixels, as the JSON array AiSegmentationParser reads: [{"bbox":[[x1,y1],[x2,y2]]}, ...].
-using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Text.RegularExpressions;
+using System.Text.Json;
 
 namespace ShufaApiStandIn;
 
 internal static class VisionModelStandIn
 {
-    private static readonly Regex ImageDataUrl = new(@"data:image/[\w.+-]+;base64,([A-Za-z0-9+/=\\u]+)");
-    private static readonly Regex ModelName = new("\"model\"\\s*:\\s*\"([^\"]*)\"");
-
     public static void Handle(HttpListenerContext context)
     {
-        string body;
-        using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+        string model;
+        string? dataUrl;
+        try
         {
-            body = reader.ReadToEnd();
+            using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
+            using var request = JsonDocument.Parse(reader.ReadToEnd());
+            model = request.RootElement.TryGetProperty("model", out var name) ? name.GetString() ?? string.Empty : string.Empty;
+            dataUrl = FindImageUrl(request.RootElement);
+        }
+        catch (JsonException)
+        {
+            StandInServer.WriteError(context.Response, 400, "the request is not JSON");
+            return;
         }
 
-        var match = ImageDataUrl.Match(body);
-        if (!match.Success)
+        var comma = dataUrl?.IndexOf(',') ?? -1;
+        if (dataUrl is null || !dataUrl.StartsWith("data:image/", StringComparison.Ordinal) || comma < 0)
         {
-            Write(context, 400, "{\"error\":{\"message\":\"the chat message holds no image data URL\"}}");
+            StandInServer.WriteError(context.Response, 400, "the chat message holds no image data URL");
             return;
         }
 
         List<Rectangle> boxes;
         try
         {
-            // JSON writers may escape '+' as \u002B and '/' as \/ inside the string.
-            var base64 = match.Groups[1].Value.Replace("\\u002B", "+").Replace("\\u002b", "+").Replace("\\/", "/");
-            using var stream = new MemoryStream(Convert.FromBase64String(base64));
+            using var stream = new MemoryStream(Convert.FromBase64String(dataUrl.Substring(comma + 1)));
             using var image = new Bitmap(stream);
             boxes = FindInkBoxes(image);
         }
         catch (Exception ex) when (ex is FormatException or ArgumentException)
         {
-            Write(context, 400, "{\"error\":{\"message\":\"the image cannot be decoded\"}}");
+            StandInServer.WriteError(context.Response, 400, "the image cannot be decoded");
             return;
         }
 
-        var content = new StringBuilder("[");
-        foreach (var box in boxes)
+        var content = JsonSerializer.Serialize(boxes.Select(box => new { bbox = new[] { new[] { box.Left, box.Top }, new[] { box.Right, box.Bottom } } }));
+        StandInServer.WriteJson(context.Response, 200, new
         {
-            if (content.Length > 1) content.Append(',');
-            content.Append($"{{\"bbox\":[[{box.Left},{box.Top}],[{box.Right},{box.Bottom}]]}}");
-        }
-        content.Append(']');
+            id = "chatcmpl-standin",
+            @object = "chat.completion",
+            model,
+            choices = new[] { new { index = 0, message = new { role = "assistant", content }, finish_reason = "stop" } }
+        });
+    }
 
-        var model = ModelName.Match(body).Groups[1].Value;
-        Write(context, 200, "{\"id\":\"chatcmpl-standin\",\"object\":\"chat.completion\",\"model\":\"" + model + "\","
-            + "\"choices\":[{\"index\":0,\"message\":{\"role\":\"assistant\",\"content\":\""
-            + content.ToString().Replace("\"", "\\\"") + "\"},\"finish_reason\":\"stop\"}]}");
+    // The url of the first image_url part in the chat messages.
+    private static string? FindImageUrl(JsonElement request)
+    {
+        if (!request.TryGetProperty("messages", out var messages) || messages.ValueKind != JsonValueKind.Array) return null;
+        foreach (var message in messages.EnumerateArray())
+        {
+            if (!message.TryGetProperty("content", out var parts) || parts.ValueKind != JsonValueKind.Array) continue;
+            foreach (var part in parts.EnumerateArray())
+            {
+                if (!part.TryGetProperty("image_url", out var image)) continue;
+                if (image.ValueKind == JsonValueKind.String) return image.GetString();
+                if (image.TryGetProperty("url", out var url)) return url.GetString();
+            }
+        }
+
+        return null;
     }
 
     private static List<Rectangle> FindInkBoxes(Bitmap image)
@@ -130,15 +145,5 @@ internal static class VisionModelStandIn
         }
 
         return runs;
-    }
-
-    private static void Write(HttpListenerContext context, int status, string json)
-    {
-        var bytes = Encoding.UTF8.GetBytes(json);
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/json; charset=utf-8";
-        context.Response.ContentLength64 = bytes.Length;
-        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        context.Response.OutputStream.Close();
     }
 }
