@@ -182,7 +182,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public void ShowLoading(SourceImageInfo source, Bitmap? originalBitmap, int current, int total)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		HideManualPrompt();
 		UpdateBatchActionText($"处理中：第 {current}/{total} 张");
 		ShowText(source, $"正在处理 {current}/{total}", string.Empty);
@@ -199,7 +199,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public void ShowPreview(SourceImageInfo source, VectorizedSample sample, string stage, int current, int total)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		HideManualPrompt();
 		UpdateBatchActionText($"处理中：第 {current}/{total} 张");
 		string detail = $"状态：{stage}    尺寸：{sample.Width}x{sample.Height}    轮廓数：{sample.Rings.Count}    黑色像素：{sample.BlackPixelCount}";
@@ -209,7 +209,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public void ShowCacheReuse(SourceImageInfo source, int current, int total)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		HideManualPrompt();
 		_batchActionLabel.Text = $"复用缓存：第 {current}/{total} 张";
 		_titleLabel.Text = $"复用缓存 {current}/{total}    {source.Character} / {source.Font} / {source.Artist}";
@@ -218,7 +218,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public void ShowFailure(SourceImageInfo source, string errorMessage, int current, int total)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		HideManualPrompt();
 		UpdateBatchActionText($"处理中：第 {current}/{total} 张");
 		ShowText(source, $"失败 {current}/{total}", errorMessage);
@@ -227,7 +227,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public SourceImageInfo PromptManualMetadata(SourceImageInfo source, int current, int total)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		ShowText(source, $"等待人工确认 {current}/{total}", source.MetadataPromptReason);
 		SetPictureBoxImage(_vectorPictureBox, CreateMessageBitmap(_vectorPictureBox.ClientSize, "文件名不符合规范，请选择书体并填写书法家。"));
 		_manualPromptLabel.Text = source.MetadataPromptReason;
@@ -253,7 +253,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public void WaitBeforeAutoSkipInvalidImage(SourceImageInfo source, string errorMessage, int current, int total, TimeSpan waitTime)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		HideManualPrompt();
 		DateTime skipAt = DateTime.UtcNow + waitTime;
 		int lastShownSeconds = -1;
@@ -540,7 +540,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public void ShowUploadLibraryProgress(string message)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		UpdateBatchActionText(message);
 	}
 	public void ShowBatchPaused(int total, int nextIndex)
@@ -581,7 +581,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public void ShowPreprocessProgress(SourceImageInfo source, int current, int total)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		_titleLabel.Text = $"{_preprocessTitle} {current}/{total}    {source.Character} / {source.Font} / {source.Artist}";
 		_detailLabel.Text = source.RelativePath;
 		UpdateBatchActionText($"{_preprocessTitle}中：第 {current}/{total} 张");
@@ -619,7 +619,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public void ShowRefreshProgress(string relativePath, int current, int total, string stage)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		HideManualPrompt();
 		_titleLabel.Text = $"{stage} {current}/{total}";
 		_detailLabel.Text = relativePath;
@@ -654,7 +654,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public void ShowTempCopyProgress(string relativePath, int current, int total)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		HideManualPrompt();
 		_titleLabel.Text = $"临时复制 {current}/{total}";
 		_detailLabel.Text = relativePath;
@@ -726,7 +726,7 @@ internal sealed class PreviewWindow : Form
 	}
 	public void ShowAddMissingProgress(string relativePath, int current, int total, string stage)
 	{
-		SelectProcessTab();
+		_tabControl.SelectedTab = _processTab;
 		HideManualPrompt();
 		_titleLabel.Text = $"{stage} {current}/{total}";
 		_detailLabel.Text = relativePath;

@@ -43,7 +43,7 @@ internal sealed class ShufaApi
         _user = user;
         _password = password;
         Directory.CreateDirectory(_data);
-        _tokens = new HashSet<string>(Load<List<string>>("tokens.json") ?? new List<string>(), StringComparer.Ordinal);
+        _tokens = new HashSet<string>(StringComparer.Ordinal);
         foreach (string kind in new[] { "bezier", "contour" })
         {
             _library[kind] = Load<List<LibraryRecord>>(Path.Combine("library", kind + ".json")) ?? new List<LibraryRecord>();
@@ -111,8 +111,6 @@ internal sealed class ShufaApi
                 }
                 else if (method == "POST" && parts.Length == 5 && parts[4] == "confirm")
                 {
-                    record.Downloads++;
-                    Save(Path.Combine("updates", "manifest.json"), _updates);
                     StandInServer.WriteJson(response, 200, new { ok = true });
                 }
                 else
@@ -152,7 +150,6 @@ internal sealed class ShufaApi
 
         string token = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         _tokens.Add(token);
-        Save("tokens.json", _tokens.ToList());
         StandInServer.WriteJson(response, 200, new { token, username = _user, role = "admin" });
     }
 
@@ -469,7 +466,6 @@ internal sealed class ShufaApi
         public string FileMd5 { get; set; } = string.Empty;
         public string FileMtime { get; set; } = string.Empty;
         public long FileLength { get; set; }
-        public int Downloads { get; set; }
     }
 
     private sealed class DeadlineRecord

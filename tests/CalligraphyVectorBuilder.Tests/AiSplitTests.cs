@@ -158,14 +158,4 @@ public sealed class AiSplitTests : IDisposable
         loaded = AiSplitSettingsStore.Load();
         Assert.Equal(("m", 10, AiSplitSettingsStore.DefaultOutputDirectory), (loaded.Model, loaded.TimeoutSeconds, loaded.OutputDirectory));
     }
-
-    [Theory]
-    [InlineData(10, 10, 20, 20, 10, 10, 20, 20)]
-    [InlineData(-5, 90, 20, 30, 0, 90, 15, 10)]
-    [InlineData(180, -10, 50, 300, 180, 0, 20, 100)]
-    [InlineData(250, 10, 20, 20, 0, 0, 0, 0)]
-    public void CropsStayInsideTheImage(int x, int y, int width, int height, int ex, int ey, int ewidth, int eheight)
-    {
-        Assert.Equal(new Rectangle(ex, ey, ewidth, eheight), AiSplitPage.ClampToImage(new Rectangle(x, y, width, height), new Size(200, 100)));
-    }
 }

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CalligraphyVectorBuilder.Tests;
 
-// Batch tab jobs (issue 4), run through Program's own action methods with a real PreviewWindow (needs Xvfb).
+// Batch tab jobs, run through Program's own action methods with a real PreviewWindow (needs Xvfb).
 public sealed class BatchJobTests : IDisposable
 {
     private static readonly Type ProgramType = typeof(PreviewWindow).Assembly.GetType("CalligraphyVectorBuilder.Program", true)!;

@@ -111,6 +111,7 @@ public sealed class ServerJobTests : IDisposable
 
         // Once the server's count changes, the cached answer is dropped and fetched anew.
         _server = StartServer();
+        SignIn();
         LibraryUploader.Upload(BuildBezierLibrary("lib2", ("永", "楷书", "柳公权")), VectorLibraryKind.Bezier, _ => { });
         Assert.Equal(2, new RemoteGlyphLibrary().Query("永", "楷书").Count);
     }

@@ -339,12 +339,7 @@ internal sealed class AiSplitPage : UserControl
 
         foreach (var box in boxes)
         {
-            var bounds = ClampToImage(box.Bounds, image.Size);
-            if (bounds.IsEmpty)
-            {
-                continue;
-            }
-
+            var bounds = box.Bounds;
             var glyph = ChineseTextConverter.ToSimplified(box.Text.Trim());
             var path = AiSplitWriter.BuildUniquePath(directory, AiSplitWriter.BuildGlyphName(glyph, font, calligrapher), ".png");
             using var crop = image.Clone(bounds, PixelFormat.Format32bppArgb);
@@ -358,13 +353,6 @@ internal sealed class AiSplitPage : UserControl
         File.WriteAllText(AiSplitWriter.BuildUniquePath(directory, directoryName, ".txt"),
             AiSegmentationParser.ToStandardLines(boxes), new UTF8Encoding(false));
         return directory;
-    }
-
-    /// <summary>把框限制在图片范围内；完全在图片外时返回空矩形。</summary>
-    internal static Rectangle ClampToImage(Rectangle bounds, Size imageSize)
-    {
-        var clamped = Rectangle.Intersect(bounds, new Rectangle(Point.Empty, imageSize));
-        return clamped.Width > 0 && clamped.Height > 0 ? clamped : Rectangle.Empty;
     }
 
     /// <summary>在图片副本上画出每个字的框和序号。</summary>

@@ -17,51 +17,39 @@ internal static class AiSplitSettingsStore
     public static AiSplitSettings Load()
     {
         var settings = new AiSplitSettings();
-        try
+        foreach (var line in TextStoreFile.ReadLines(SettingsPath))
         {
-            if (!File.Exists(SettingsPath))
+            var separator = line.IndexOf('=');
+            if (separator <= 0)
             {
-                return settings;
+                continue;
             }
 
-            foreach (var line in File.ReadAllLines(SettingsPath, Encoding.UTF8))
+            var value = line.Substring(separator + 1).Trim();
+            switch (line.Substring(0, separator).Trim().ToLowerInvariant())
             {
-                var separator = line.IndexOf('=');
-                if (separator <= 0)
-                {
-                    continue;
-                }
-
-                var value = line.Substring(separator + 1).Trim();
-                switch (line.Substring(0, separator).Trim().ToLowerInvariant())
-                {
-                    case "baseurl":
-                        settings.BaseUrl = value;
-                        break;
-                    case "apikey":
-                        settings.ApiKey = value;
-                        break;
-                    case "model":
-                        settings.Model = value;
-                        break;
-                    case "outputdirectory":
-                        if (value.Length > 0)
-                        {
-                            settings.OutputDirectory = value;
-                        }
-                        break;
-                    case "timeoutseconds":
-                        if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var seconds))
-                        {
-                            settings.TimeoutSeconds = Math.Clamp(seconds, 10, 600);
-                        }
-                        break;
-                }
+                case "baseurl":
+                    settings.BaseUrl = value;
+                    break;
+                case "apikey":
+                    settings.ApiKey = value;
+                    break;
+                case "model":
+                    settings.Model = value;
+                    break;
+                case "outputdirectory":
+                    if (value.Length > 0)
+                    {
+                        settings.OutputDirectory = value;
+                    }
+                    break;
+                case "timeoutseconds":
+                    if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var seconds))
+                    {
+                        settings.TimeoutSeconds = Math.Clamp(seconds, 10, 600);
+                    }
+                    break;
             }
-        }
-        catch
-        {
-            // 读取失败使用默认参数。
         }
 
         return settings;
@@ -72,16 +60,14 @@ internal static class AiSplitSettingsStore
     {
         try
         {
-            Directory.CreateDirectory(BuilderOptions.DefaultWorkDirectory);
-            string[] lines =
+            TextStoreFile.WriteLines(SettingsPath,
             [
                 "baseUrl=" + settings.BaseUrl,
                 "apiKey=" + settings.ApiKey,
                 "model=" + settings.Model,
                 "outputDirectory=" + settings.OutputDirectory,
                 "timeoutSeconds=" + settings.TimeoutSeconds.ToString(CultureInfo.InvariantCulture)
-            ];
-            File.WriteAllLines(SettingsPath, lines, new UTF8Encoding(false));
+            ]);
 
             if (settings.Model.Length == 0)
             {
@@ -96,9 +82,8 @@ internal static class AiSplitSettingsStore
                 history.RemoveRange(MaxHistoryCount, history.Count - MaxHistoryCount);
             }
 
-            File.WriteAllLines(HistoryPath,
-                history.Select(preset => string.Join("\t", preset.Model, preset.BaseUrl, preset.ApiKey)),
-                new UTF8Encoding(false));
+            TextStoreFile.WriteLines(HistoryPath,
+                history.Select(preset => string.Join("\t", preset.Model, preset.BaseUrl, preset.ApiKey)));
         }
         catch
         {
@@ -110,32 +95,20 @@ internal static class AiSplitSettingsStore
     public static List<AiModelPreset> LoadHistory()
     {
         var history = new List<AiModelPreset>();
-        try
+        foreach (var line in TextStoreFile.ReadLines(HistoryPath))
         {
-            if (!File.Exists(HistoryPath))
+            var parts = line.Split('\t');
+            if (parts.Length < 2 || parts[0].Trim().Length == 0)
             {
-                return history;
+                continue;
             }
 
-            foreach (var line in File.ReadAllLines(HistoryPath, Encoding.UTF8))
+            history.Add(new AiModelPreset
             {
-                var parts = line.Split('\t');
-                if (parts.Length < 2 || parts[0].Trim().Length == 0)
-                {
-                    continue;
-                }
-
-                history.Add(new AiModelPreset
-                {
-                    Model = parts[0].Trim(),
-                    BaseUrl = parts[1].Trim(),
-                    ApiKey = parts.Length > 2 ? parts[2].Trim() : string.Empty
-                });
-            }
-        }
-        catch
-        {
-            // 读取失败视为没有历史。
+                Model = parts[0].Trim(),
+                BaseUrl = parts[1].Trim(),
+                ApiKey = parts.Length > 2 ? parts[2].Trim() : string.Empty
+            });
         }
 
         return history;
