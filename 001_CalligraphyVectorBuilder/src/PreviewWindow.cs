@@ -14,6 +14,7 @@ internal sealed class PreviewWindow : Form
 {
 	private static readonly string[] FontOptions = { "行书", "楷书", "篆体", "隶书", "草书", "其它" };
 	private readonly byte _blackThreshold;
+	private readonly string _workDirectory;
 	private readonly TabControl _tabControl;
 	private readonly TabPage _processTab;
 	private readonly TabPage _bezierTab;
@@ -79,9 +80,10 @@ internal sealed class PreviewWindow : Form
 	private VectorLibraryKind _uploadLibraryKind = VectorLibraryKind.Contour;
 	private string _preprocessTitle = string.Empty;
 	private VectorizedSample? _testSample;
-	public PreviewWindow(byte blackThreshold)
+	public PreviewWindow(byte blackThreshold, string workDirectory)
 	{
 		_blackThreshold = blackThreshold;
+		_workDirectory = workDirectory;
 		Text = "胜马书法集字 " + Application.ProductVersion;
 		Width = 1280;
 		Height = 820;
@@ -1064,7 +1066,7 @@ internal sealed class PreviewWindow : Form
 	}
 	private void OnDeleteCacheButtonClick(object? sender, EventArgs e)
 	{
-		string shardDirectory = Path.Combine(BuilderOptions.DefaultWorkDirectory, "shards");
+		string shardDirectory = Path.Combine(_workDirectory, "shards");
 		if (!Directory.Exists(shardDirectory))
 		{
 			UpdateBatchActionText("没有可删除的缓存数据。");
@@ -1090,7 +1092,7 @@ internal sealed class PreviewWindow : Form
 		_addMissingButton.Enabled = false;
 		UpdateBatchActionText("正在删除今天之前的缓存数据...");
 		Application.DoEvents();
-		int deletedCount = ShardCacheCleaner.DeleteBefore(DateTime.Today);
+		int deletedCount = ShardCacheCleaner.DeleteBefore(shardDirectory, DateTime.Today);
 		_startContinueButton.Enabled = true;
 		_preprocessTransparentButton.Enabled = true;
 		_preprocessGrayButton.Enabled = true;

@@ -43,7 +43,7 @@ public sealed class BatchJobTests : IDisposable
         MakeImage(Src("一", "一-楷书-甲.png"));
         MakeImage(Src("二", "二.png"));
         MakeImage(Src("三", "三-行书-丙.png"));
-        using var driver = new WindowDriver { PauseAtStart = true };
+        using var driver = new WindowDriver(_work) { PauseAtStart = true };
 
         Run("RunBatch", driver.Window, _options);
         Assert.Equal(1, new BatchResumeStateStore(_work).LoadNextIndex());
@@ -74,7 +74,7 @@ public sealed class BatchJobTests : IDisposable
         MakeImage(Src("三", "三-楷书-丙.png"));
         var resume = new BatchResumeStateStore(Directory.CreateDirectory(_work).FullName);
         var schema = new SampleSchemaStateStore(_work);
-        using var driver = new WindowDriver();
+        using var driver = new WindowDriver(_work);
 
         schema.SaveVersion(2);
         resume.SaveNextIndex(2);
@@ -105,7 +105,7 @@ public sealed class BatchJobTests : IDisposable
         string path = Src("坏", "坏-楷书-某.png");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, "not an image");
-        using var driver = new WindowDriver();
+        using var driver = new WindowDriver(_work);
         SetField(driver.Window, "_pauseRequested", pauseRequested);
         var source = SourceImageInfo.Parse(_source, path);
 
@@ -161,7 +161,7 @@ public sealed class BatchJobTests : IDisposable
         byte[] clean = File.ReadAllBytes(b);
         var state = new PreprocessResumeStateStore(Directory.CreateDirectory(_work).FullName, "preprocess_gray_state.txt");
         string log = Path.Combine(_work, "preprocess_gray_changed.txt");
-        using var driver = new WindowDriver();
+        using var driver = new WindowDriver(_work);
         SetField(driver.Window, "_preprocessDirectory", _source);
 
         // Scan order: 丙, 乙, 甲 (ordinal); resuming at 1 leaves 丙 alone.
@@ -193,7 +193,7 @@ public sealed class BatchJobTests : IDisposable
         MakeImage(three, background: Color.Transparent);
         MakeImage(outside, extra: Color.LightGray);
         var shards = new ShardStore(Directory.CreateDirectory(_work).FullName);
-        using var driver = new WindowDriver();
+        using var driver = new WindowDriver(_work);
         SetField(driver.Window, "_preprocessDirectory", _source);
         Run("RunPreprocess", driver.Window, _options, false);
         Run("RunPreprocess", driver.Window, _options, true);
@@ -235,7 +235,7 @@ public sealed class BatchJobTests : IDisposable
         }
 
         new DatabaseBuilder(shards).Build(_options.OutputContourFilePath, _options.OutputBezierFilePath);
-        using var driver = new WindowDriver();
+        using var driver = new WindowDriver(_work);
         Run("RunMissingGlyphQuery", driver.Window, _options);
         string[] missing = File.ReadAllLines(Path.Combine(_work, "missing_glyphs.txt"));
         Assert.Equal(characters.Where(c => c != "一" && c != "永"), missing);
@@ -251,7 +251,7 @@ public sealed class BatchJobTests : IDisposable
         MakeImage(Src("一", "一-楷书-甲.png"));
         var shards = new ShardStore(Directory.CreateDirectory(_work).FullName);
         shards.Save(new ImageVectorizer(250).Process(SourceImageInfo.Parse(_source, Src("一", "一-楷书-甲.png"))).Shard);
-        using var driver = new WindowDriver();
+        using var driver = new WindowDriver(_work);
         SetField(driver.Window, "_addMissingDirectory", folder);
 
         Run("RunAddMissingGlyph", driver.Window, _options);
@@ -263,11 +263,29 @@ public sealed class BatchJobTests : IDisposable
     }
 
     [Fact]
+    public void Delete_cache_removes_the_shards_from_before_today_in_the_work_folder_the_program_was_started_with()
+    {
+        string shards = Directory.CreateDirectory(Path.Combine(_work, "shards", "ab")).FullName;
+        foreach (string name in new[] { "old1.bin", "old2.bin", "today.bin" })
+        {
+            File.WriteAllText(Path.Combine(shards, name), name);
+        }
+
+        File.SetLastWriteTime(Path.Combine(shards, "old1.bin"), DateTime.Today.AddDays(-1));
+        File.SetLastWriteTime(Path.Combine(shards, "old2.bin"), DateTime.Today.AddSeconds(-1));
+        using var driver = new WindowDriver(_work) { Answer = DialogResult.Yes };
+
+        GetField<Button>(driver.Window, "_deleteCacheButton").PerformClick();
+        Assert.Equal(new[] { "today.bin" }, Directory.GetFiles(shards).Select(Path.GetFileName));
+        Assert.Equal("已删除今天之前的缓存文件 2 个。", GetField<Label>(driver.Window, "_batchActionLabel").Text);
+    }
+
+    [Fact]
     public void Bezier_test_tab_shows_the_contours_and_control_points_follow_the_slider()
     {
         string path = Src("一", "一-楷书-甲.png");
         MakeImage(path);
-        using var driver = new WindowDriver();
+        using var driver = new WindowDriver(_work);
         typeof(PreviewWindow).GetMethod("LoadBezierTestImage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(driver.Window, new object[] { path });
         Label count = GetField<Label>(driver.Window, "_controlPointCountLabel");
         string smooth = count.Text;
@@ -335,9 +353,9 @@ public sealed class BatchJobTests : IDisposable
     {
         private readonly System.Windows.Forms.Timer _timer = new() { Interval = 40 };
 
-        public WindowDriver()
+        public WindowDriver(string workDirectory)
         {
-            Window = new PreviewWindow(250);
+            Window = new PreviewWindow(250, workDirectory);
             Window.Show();
             Button pause = GetField<Button>(Window, "_pauseButton");
             pause.EnabledChanged += (_, _) =>
@@ -356,6 +374,8 @@ public sealed class BatchJobTests : IDisposable
 
         public bool PauseAtStart { get; set; }
 
+        public DialogResult Answer { get; set; } = DialogResult.OK;
+
         public int Prompts { get; private set; }
 
         public List<string> Dialogs { get; } = new();
@@ -371,7 +391,7 @@ public sealed class BatchJobTests : IDisposable
             foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f != Window).ToList())
             {
                 Dialogs.Add(form.Text);
-                form.DialogResult = DialogResult.OK;
+                form.DialogResult = Answer;
                 form.Close();
             }
 

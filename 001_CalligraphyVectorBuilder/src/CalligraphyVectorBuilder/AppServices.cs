@@ -105,11 +105,11 @@ internal sealed class SampleSchemaStateStore
 internal static class ShardCacheCleaner
 {
     /// <summary>删除早于指定时间的缓存分片。</summary>
+    /// <param name="directory">缓存分片目录（工作目录下的 shards）。</param>
     /// <param name="cutoffDate">过期判定的临界时间。</param>
     /// <returns>成功删除缓存分片的数量。</returns>
-    public static int DeleteBefore(DateTime cutoffDate)
+    public static int DeleteBefore(string directory, DateTime cutoffDate)
     {
-        string directory = Path.Combine(BuilderOptions.DefaultWorkDirectory, "shards");
         if (!Directory.Exists(directory))
         {
             return 0;

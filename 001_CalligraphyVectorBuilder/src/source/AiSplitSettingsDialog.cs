@@ -103,7 +103,7 @@ internal sealed class AiSplitSettingsDialog : Form
             ForeColor = Color.FromArgb(110, 118, 132)
         };
 
-        Button okButton = new Button { Text = "确定", Left = 402, Top = 226, Width = 84, Height = 28, DialogResult = DialogResult.OK };
+        Button okButton = new Button { Text = "确定", Left = 402, Top = 226, Width = 84, Height = 28 };
         okButton.Click += OnOkButtonClick;
 
         Button cancelButton = new Button { Text = "取消", Left = 494, Top = 226, Width = 84, Height = 28, DialogResult = DialogResult.Cancel };
@@ -217,5 +217,6 @@ internal sealed class AiSplitSettingsDialog : Form
             OutputDirectory = outputDirectory,
             TimeoutSeconds = (int)_timeoutInput.Value
         };
+        DialogResult = DialogResult.OK;
     }
 }
