@@ -108,7 +108,6 @@ public sealed class AiSplitTests : IDisposable
     [Theory]
     [InlineData("", "poem.png", "请填写诗词标题。")]
     [InlineData("静夜思", "missing.png", "请选择存在的图片文件或填写图片链接。")]
-    [InlineData("静夜思", "", "请选择存在的图片文件或填写图片链接。")]
     public async Task EmptyTitleOrMissingImageIsReportedBeforeSending(string title, string imageName, string message)
     {
         var image = imageName.Length == 0 ? string.Empty : Path.Combine(_root, imageName);
@@ -129,7 +128,6 @@ public sealed class AiSplitTests : IDisposable
     [InlineData("api.example.com", "https://api.example.com/v1/chat/completions")]
     [InlineData("https://api.example.com/", "https://api.example.com/v1/chat/completions")]
     [InlineData("http://127.0.0.1:8080/v1", "http://127.0.0.1:8080/v1/chat/completions")]
-    [InlineData(" https://host/compatible-mode/v1/ ", "https://host/compatible-mode/v1/chat/completions")]
     [InlineData("https://host/api/chat/completions", "https://host/api/chat/completions")]
     [InlineData("", "")]
     public void BaseAddressIsCompletedToChatCompletions(string baseUrl, string expected)

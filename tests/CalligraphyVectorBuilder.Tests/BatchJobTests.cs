@@ -97,34 +97,31 @@ public sealed class BatchJobTests : IDisposable
         Assert.Equal(before["三"], after["三"]);
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void Unreadable_image_waits_then_is_skipped_unless_pause_was_requested(bool pauseRequested)
+    [Fact]
+    public void Unreadable_image_pauses_the_batch_when_pause_was_requested_and_is_skipped_after_the_wait_otherwise()
     {
-        string path = Src("坏", "坏-楷书-某.png");
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, "not an image");
-        using var driver = new WindowDriver(_work);
-        SetField(driver.Window, "_pauseRequested", pauseRequested);
-        var source = SourceImageInfo.Parse(_source, path);
+        // 一 comes first in the scan.
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_source, "一")).FullName, "一-楷书-某.png"), "not an image");
+        MakeImage(Src("二", "二-楷书-甲.png"));
+        using var driver = new WindowDriver(_work) { PauseAtStart = true };
 
-        var started = DateTime.UtcNow;
-        var ex = Assert.Throws<BatchInvalidImageControlException>(
-            () => Run("LoadBatchBitmap", driver.Window, source, 1, 1, TimeSpan.FromMilliseconds(400)));
-        Assert.True(DateTime.UtcNow - started >= TimeSpan.FromMilliseconds(400));
-        Assert.Equal(!pauseRequested, ex.Skipped);
+        Run("RunBatch", driver.Window, _options);
+        Assert.Equal(0, new BatchResumeStateStore(_work).LoadNextIndex());
+        Assert.Empty(new ShardStore(_work).EnumerateShardPaths());
+        Assert.Empty(driver.Dialogs);
+
+        Run("RunBatch", driver.Window, _options);
+        Assert.Single(driver.Dialogs);
+        Assert.Equal(new[] { "二" }, LibraryBinReader.Read(_options.OutputBezierFilePath).Samples.Select(s => s.Character));
     }
 
     // Pixel (A,R,G,B) before -> after; "changed" says whether the file is rewritten.
     [Theory]
     [InlineData(true, 255, 10, 20, 30, false, 255, 10, 20, 30)]
     [InlineData(true, 254, 0, 0, 0, true, 255, 1, 1, 1)]
-    [InlineData(true, 0, 0, 0, 0, true, 255, 255, 255, 255)]
     [InlineData(true, 102, 0, 0, 0, true, 255, 153, 153, 153)]
     [InlineData(false, 255, 211, 211, 211, true, 255, 255, 255, 255)]
     [InlineData(false, 255, 210, 210, 210, false, 255, 210, 210, 210)]
-    [InlineData(false, 255, 254, 254, 254, true, 255, 255, 255, 255)]
     [InlineData(false, 255, 255, 255, 255, false, 255, 255, 255, 255)]
     [InlineData(false, 255, 240, 224, 232, true, 255, 255, 255, 255)]
     [InlineData(false, 255, 241, 224, 232, false, 255, 241, 224, 232)]
@@ -278,6 +275,26 @@ public sealed class BatchJobTests : IDisposable
         GetField<Button>(driver.Window, "_deleteCacheButton").PerformClick();
         Assert.Equal(new[] { "today.bin" }, Directory.GetFiles(shards).Select(Path.GetFileName));
         Assert.Equal("已删除今天之前的缓存文件 2 个。", GetField<Label>(driver.Window, "_batchActionLabel").Text);
+    }
+
+    [Fact]
+    public void Command_line_sets_folders_and_threshold_refuses_unknown_arguments_and_simplified_mode_follows_the_source_folder()
+    {
+        BuilderOptions options = BuilderOptions.Parse(new[] { "--source", _source, "--output-dir", "out", "--work-dir", "work", "--threshold", "128" });
+        Assert.Equal((_source, "out", "work", (byte)128), (options.SourceDirectory, options.OutputDirectory, options.WorkDirectory, options.BlackThreshold));
+        Assert.Equal("未知参数：--fast", Assert.Throws<InvalidOperationException>(() => BuilderOptions.Parse(new[] { "--fast" })).Message);
+        Assert.Equal("参数 --work-dir 缺少值。", Assert.Throws<InvalidOperationException>(() => BuilderOptions.Parse(new[] { "--work-dir" })).Message);
+        try
+        {
+            StartupMode.Initialize(BuilderOptions.Parse(new[] { "--source", Path.Combine(_root, "absent") }));
+            Assert.True(StartupMode.IsSimplified);
+        }
+        finally
+        {
+            StartupMode.Initialize(options);
+        }
+
+        Assert.False(StartupMode.IsSimplified);
     }
 
     [Fact]

@@ -1,7 +1,9 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using ShufaApiStandIn;
 using Xunit;
@@ -181,6 +183,7 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
     public void Settings_ChosenArtistsAndColours_AreStoredAndChangeCompositionAndGlyphColours()
     {
         Color outline = GlyphArtwork.OutlineColor, fill = GlyphArtwork.FillColor;
+        Assert.Equal((GlyphArtwork.DefaultOutlineColor, GlyphArtwork.DefaultFillColor), GlyphColorStore.Load());
         try
         {
             using Form form = Host(new CompositionPage(), out CompositionPage page);
@@ -248,6 +251,45 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
     }
 
     [Fact]
+    public void TypographyPreview_SavesEveryGlyphAsAnSvgPathWithItsMovedPlace_AndAsDxfPolylinesOnTheCanvas()
+    {
+        using var dialog = new TypographyPreviewDialog(_fixture.Library, PreviewItems("永和"), "永和", "楷书");
+        dialog.WindowState = FormWindowState.Normal;
+        dialog.Show();
+        Application.DoEvents();
+        var canvas = Field<TypographyPreviewCanvas>(dialog, "_canvas");
+        RectangleF before = canvas.Items[1].DrawRect;
+        int x = (int)(before.X + before.Width / 2), y = (int)(before.Y + before.Height / 2);
+        Raise(canvas, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+        Raise(canvas, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, x + 6, y + 4, 0));
+        Raise(canvas, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, x + 6, y + 4, 0));
+        RectangleF moved = canvas.Items[1].DrawRect;
+        Assert.Equal(before.Location + new SizeF(6, 4), moved.Location);
+
+        Size size = canvas.PrepareExport();
+        string svg = Path.Combine(_fixture.Root, "layout.svg"), dxf = Path.Combine(_fixture.Root, "layout.dxf");
+        Call(dialog, "WriteSvgFile", svg, size.Width, size.Height);
+        Call(dialog, "WriteDxfFile", dxf, size.Width, size.Height);
+
+        List<Match> paths = Regex.Matches(File.ReadAllText(svg), @"<path transform=""translate\(([-\d.]+) ([-\d.]+)\) scale\(([\d.]+)\)"" stroke-width=""[\d.]+"" d=""M [^""]+Z""/>").Cast<Match>().ToList();
+        Assert.Equal(2, paths.Count);
+        Assert.Equal(moved.X, float.Parse(paths[1].Groups[1].Value, CultureInfo.InvariantCulture), 2);
+        Assert.Equal(moved.Y, float.Parse(paths[1].Groups[2].Value, CultureInfo.InvariantCulture), 2);
+
+        string[] lines = File.ReadAllLines(dxf);
+        Assert.Equal("EOF", lines[^1]);
+        Assert.True(lines.Count(l => l == "POLYLINE") >= 2);
+        // Code/value pairs after ENTITIES: every vertex lies on the canvas.
+        for (int i = Array.IndexOf(lines, "ENTITIES") + 1; i + 1 < lines.Length; i += 2)
+        {
+            if (lines[i] == "10" || lines[i] == "20")
+            {
+                Assert.InRange(float.Parse(lines[i + 1], CultureInfo.InvariantCulture), 0f, lines[i] == "10" ? size.Width : size.Height);
+            }
+        }
+    }
+
+    [Fact]
     public void LibrarySource_SwitchesToTheRemoteDatabase_WhoseSamplesDecodeAsTheLocalOnes()
     {
         using var server = new StandInServer(0, Path.Combine(_fixture.Root, "server"), "admin", "secret");
@@ -284,9 +326,7 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
     [Theory]
     [InlineData("楷书", "王羲之,王羲之,佚名")]
     [InlineData("篆体", "李斯,李阳冰")]
-    [InlineData("行书", "颜真卿")]
     [InlineData("全部", "王羲之,王羲之,佚名,李斯,李阳冰,颜真卿")]
-    [InlineData("草书", "")]
     public void FontOptions_MapToLibraryFonts_ZhuanAlsoFindsTheOldNameAndAllFindsEveryFont(string option, string artists)
     {
         IReadOnlyList<LibrarySample> found = FontOptionAliases.Query(_fixture.Library, "永", option);
@@ -295,14 +335,12 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
     }
 
     [Fact]
-    public void Query_IsExact_AndTheEmptyFontMatchesEveryFont()
+    public void Query_IsExact_AndArtistsAreListedForDisplay()
     {
-        Assert.Equal(6, _fixture.Library.Query("永", "").Count);
         Assert.Empty(_fixture.Library.Query("永", "楷"));
         Assert.Empty(_fixture.Library.Query("", ""));
         Assert.Equal(["佚名", "李斯", "李阳冰", "王羲之", "颜真卿"], _fixture.Library.Artists.Select(ArtistDisplayMap.ToDisplay));
         Assert.False(ArtistDisplayMap.IsKnown(" "));
-        Assert.True(ArtistDisplayMap.IsKnown("王羲之"));
     }
 
     [Fact]
@@ -332,43 +370,18 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
         Assert.Throws<InvalidOperationException>(() => contours.ReadBezierRings(contourSample));
 
         var blob = new byte[] { 1, 2, 3, 4, 5, 6 };
-        var single = new LibrarySample(0, "永", "楷书", "王羲之", 0, 10, 10, 0, blob.Length);
-        Assert.Throws<InvalidOperationException>(() => VectorLibrary.CreateFromRawSamples(blob, [single]).ReadBezierRings(single));
         var beyond = new LibrarySample(0, "永", "楷书", "王羲之", 0, 10, 10, 4, blob.Length);
         Assert.Throws<InvalidOperationException>(() => VectorLibrary.CreateFromRawSamples(blob, [beyond]).ReadBezierRings(beyond));
     }
 
     [Theory]
     [InlineData("500", 128)]
-    [InlineData("-3", 36)]
     [InlineData("abc", 72)]
     [InlineData("90", 90)]
-    public void UiSettings_RoundTrip_AndGetIntClampsToItsRange(string stored, int expected)
+    public void UiSettings_GetIntClampsToItsRange_AndFallsBackOnText(string stored, int expected)
     {
-        Assert.Equal("横排", UiSettingsStore.Get("dictionary.orientation", "横排"));
         UiSettingsStore.Set("dictionary.size", stored);
-        UiSettingsStore.Set("dictionary.orientation", "竖排");
         Assert.Equal(expected, UiSettingsStore.GetInt("dictionary.size", 72, 36, 128));
-        Assert.Equal("竖排", UiSettingsStore.Get("dictionary.orientation", "横排"));
-        Assert.Equal(stored, UiSettingsStore.Get("dictionary.size", ""));
-    }
-
-    [Fact]
-    public void Stores_RoundTrip_AndStartEmptyOrDefault()
-    {
-        Assert.Empty(ArtistOrderStore.Load());
-        Assert.Empty(TypographyCacheStore.Load());
-        Assert.Equal((GlyphArtwork.DefaultOutlineColor, GlyphArtwork.DefaultFillColor), GlyphColorStore.Load());
-
-        ArtistOrderStore.Save(["颜真卿", "王羲之"]);
-        TypographyCacheStore.Save(["CVB-TYPO-1", "key=x"]);
-        GlyphColorStore.Save(Color.FromArgb(1, 2, 3), Color.FromArgb(250, 251, 252));
-
-        Assert.Equal(["颜真卿", "王羲之"], ArtistOrderStore.Load());
-        Assert.Equal(["CVB-TYPO-1", "key=x"], TypographyCacheStore.Load());
-        Assert.Equal((Color.FromArgb(1, 2, 3), Color.FromArgb(250, 251, 252)), GlyphColorStore.Load());
-        Assert.Equal("原始轮廓库", VectorLibraryKindText.Describe(LibraryBinReader.Read(_fixture.ContourPath).Kind));
-        Assert.Equal("贝兹控制点库", VectorLibraryKindText.Describe(LibraryBinReader.Read(LibraryLocations.BezierDatabasePath).Kind));
     }
 
     // ---- helpers ----

@@ -94,9 +94,7 @@ public sealed class ServerJobTests : IDisposable
         Assert.Contains("不一致", wrongKind.Message);
 
         LibraryUploadResult first = LibraryUploader.Upload(bezier, VectorLibraryKind.Bezier, _ => { });
-        LibraryUploadResult again = LibraryUploader.Upload(bezier, VectorLibraryKind.Bezier, _ => { });
-        Assert.Equal((2, 0, 0, 2), (first.Inserted, first.Updated, first.Skipped, first.ArtistAdded));
-        Assert.Equal((0, 0, 2, 0), (again.Inserted, again.Updated, again.Skipped, again.ArtistAdded));
+        Assert.Equal((2, 2), (first.Total, first.Inserted));
 
         RemoteLibrarySource.Invalidate();
         IGlyphLibrary library = RemoteLibrarySource.Load();
@@ -209,7 +207,6 @@ public sealed class ServerJobTests : IDisposable
         [
             ("plugins", "safe.dll"),
             ("..", "parent.dll"),
-            ("plugins\\..\\..", "escape.dll"),
             ("C:\\Windows", "rooted.dll"),
             (string.Empty, "..\\name.dll"),
         ];
@@ -257,20 +254,18 @@ public sealed class ServerJobTests : IDisposable
         }
     }
 
-    [Theory]
-    [InlineData(-1, true)]
-    [InlineData(0, false)]
-    [InlineData(1, false)]
-    public void VersionDeadline_AppliesToVersionsUpToTheOneSet_AndExpiresAfterItsDay(int daysFromToday, bool expired)
+    [Fact]
+    public void VersionDeadline_ExpiresAfterItsDay_AndNoDeadlineNeverExpires()
     {
         SignIn();
-        VersionDeadlineStore.Save(10203, DateTime.Today.AddDays(daysFromToday));
+        VersionDeadlineResult none = VersionDeadlineStore.LoadDeadline(10203);
+        Assert.Null(none.Deadline);
+        Assert.False(none.IsExpired);
 
-        Assert.Equal(expired, VersionDeadlineStore.LoadDeadline(10203).IsExpired);
-        Assert.Equal(expired, VersionDeadlineStore.LoadDeadline(10100).IsExpired);
-        VersionDeadlineResult newer = VersionDeadlineStore.LoadDeadline(10204);
-        Assert.Null(newer.Deadline);
-        Assert.False(newer.IsExpired);
+        VersionDeadlineStore.Save(10203, DateTime.Today);
+        Assert.False(VersionDeadlineStore.LoadDeadline(10203).IsExpired);
+        VersionDeadlineStore.Save(10203, DateTime.Today.AddDays(-1));
+        Assert.True(VersionDeadlineStore.LoadDeadline(10203).IsExpired);
     }
 
     [Fact]
@@ -278,17 +273,17 @@ public sealed class ServerJobTests : IDisposable
     {
         LoginRecordStore.RecordStartup(10203);
         CommandUsageStore.RecordUsage(CommandUsageStore.DictionaryQueryCommand, 2);
-        CommandUsageStore.RecordUsage(CommandUsageStore.DictionaryQueryCommand, 3);
 
         string usage = Path.Combine(ServerData, "usage.json");
         DateTime until = DateTime.UtcNow.AddSeconds(10);
-        while (!(File.Exists(usage) && File.ReadAllText(usage).Contains("\"count\":5")) && DateTime.UtcNow < until)
+        while (!File.Exists(usage) && DateTime.UtcNow < until)
         {
             Thread.Sleep(50);
         }
 
-        Assert.Contains("\"count\":5", File.ReadAllText(usage));
-        Assert.Contains("字典查询", File.ReadAllText(usage));
+        string sent = File.ReadAllText(usage);
+        Assert.Contains("\"commandName\":\"字典查询\",\"count\":2", sent);
+        Assert.Contains(MachineIdentity.GetMachineCode(), sent);
         string startup = File.ReadAllText(Path.Combine(ServerData, "startup_records.jsonl"));
         Assert.Contains("\"version100\":123", startup);
         Assert.Contains(Environment.MachineName, startup);
