@@ -116,8 +116,8 @@ internal sealed class AiSplitPage : UserControl
         _imageTextBox.Text = dialog.FileName;
         try
         {
-            using var image = LoadBitmap(File.ReadAllBytes(dialog.FileName));
-            ShowImage(new Bitmap(image));
+            var image = BitmapFileLoader.Load(dialog.FileName);
+            ShowImage(image);
             _statusLabel.Text = $"已选择图片：{image.Width}×{image.Height} 像素。";
         }
         catch (Exception ex)

@@ -87,7 +87,7 @@ internal static class SampleBinarySerializer
         }
     }
 
-    internal static List<PointF> ReadBezierAnchors(BinaryReader reader, int anchorCount)
+    private static List<PointF> ReadBezierAnchors(BinaryReader reader, int anchorCount)
     {
         List<PointF> anchors = new(anchorCount);
         int previousX = 0;
@@ -264,6 +264,13 @@ internal static class SampleBinarySerializer
             contourRings.Add(new ContourRing(startX, startY, segments, ringArea, ringType == 1));
         }
 
+        List<BezierRing> bezierRings = ReadBezierRings(reader);
+        return new VectorizedSample(width, height, bbox, blackPixelCount, contourRings, bezierRings);
+    }
+
+    /// <summary>读出贝兹环数与各环（环类型、系数、锚点），由锚点重建贝兹环。</summary>
+    internal static List<BezierRing> ReadBezierRings(BinaryReader reader)
+    {
         int bezierRingCount = reader.ReadUInt16();
         List<BezierRing> bezierRings = new(bezierRingCount);
         for (int ringIndex = 0; ringIndex < bezierRingCount; ringIndex++)
@@ -275,7 +282,7 @@ internal static class SampleBinarySerializer
             bezierRings.Add(BezierContourBuilder.CreateRingFromAnchors(anchors, factor, ringType == 1));
         }
 
-        return new VectorizedSample(width, height, bbox, blackPixelCount, contourRings, bezierRings);
+        return bezierRings;
     }
 
     private static VectorizedSample DeserializeLegacySample(byte[] data)

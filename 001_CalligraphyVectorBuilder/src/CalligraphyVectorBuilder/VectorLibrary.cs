@@ -107,18 +107,7 @@ internal sealed class VectorLibrary : IGlyphLibrary
             reader.ReadUInt16();
             reader.ReadUInt16();
             reader.ReadUInt32();
-            int ringCount = reader.ReadUInt16();
-            var rings = new List<BezierRing>(ringCount);
-            for (int i = 0; i < ringCount; i++)
-            {
-                ushort ringType = reader.ReadUInt16();
-                float factor = reader.ReadSingle();
-                int anchorCount = (int)VarInt.Read(reader);
-                rings.Add(BezierContourBuilder.CreateRingFromAnchors(
-                    SampleBinarySerializer.ReadBezierAnchors(reader, anchorCount), factor, ringType == 1));
-            }
-
-            return rings;
+            return SampleBinarySerializer.ReadBezierRings(reader);
         }
         catch (EndOfStreamException)
         {
