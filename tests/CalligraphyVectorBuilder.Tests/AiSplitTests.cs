@@ -105,6 +105,16 @@ public sealed class AiSplitTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(_root, "out")));
     }
 
+    [Fact]
+    public void ObjectWrappingTheGlyphArrayGivesEveryBox()
+    {
+        const string answer = "{\"glyphs\":[{\"text\":\"床\",\"bbox\":[[200,20],[260,90]]},{\"text\":\"前\",\"bbox\":[[40,30],[90,80]]}]}";
+
+        var boxes = AiSegmentationParser.Parse(answer, new Size(300, 260));
+
+        Assert.Equal([("床", new Rectangle(200, 20, 60, 70)), ("前", new Rectangle(40, 30, 50, 50))], boxes.Select(box => (box.Text, box.Bounds)));
+    }
+
     [Theory]
     [InlineData("", "poem.png", "请填写诗词标题。")]
     [InlineData("静夜思", "missing.png", "请选择存在的图片文件或填写图片链接。")]

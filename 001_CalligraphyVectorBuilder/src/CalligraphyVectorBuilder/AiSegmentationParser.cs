@@ -189,7 +189,7 @@ internal static class AiSegmentationParser
     {
         if (string.IsNullOrWhiteSpace(content)) return content;
 
-        var blocks = EnumerateObjectBlocks(content).ToList();
+        var blocks = EnumerateObjectBlocks(content).SelectMany(UnwrapArrayBlocks).ToList();
         if (blocks.Count == 0) return content;
 
         var builder = new StringBuilder("[");
@@ -209,6 +209,26 @@ internal static class AiSegmentationParser
         if (!wrote) return content;
         builder.Append(']');
         return builder.ToString();
+    }
+
+    // 外层对象包着字对象数组（如 {"glyphs":[{...},{...}]}）时，改取数组里的各个对象块。
+    private static IEnumerable<string> UnwrapArrayBlocks(string block)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(block);
+            if (TryGetArray(document.RootElement, out var array))
+            {
+                var inner = EnumerateObjectBlocks(array.GetRawText()).ToList();
+                if (inner.Any(item => TryReadRecord(item, out _, out _, out _, out _, out _))) return inner;
+            }
+        }
+        catch (JsonException)
+        {
+            // 不是合法 JSON 时按原块读取。
+        }
+
+        return new[] { block };
     }
 
     private static bool IsRelativeThousand(string content, Size imageSize)
