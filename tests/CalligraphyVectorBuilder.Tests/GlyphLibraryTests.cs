@@ -287,6 +287,7 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
                 Assert.InRange(float.Parse(lines[i + 1], CultureInfo.InvariantCulture), 0f, lines[i] == "10" ? size.Width : size.Height);
             }
         }
+
     }
 
     [Fact]
@@ -372,6 +373,16 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
         var blob = new byte[] { 1, 2, 3, 4, 5, 6 };
         var beyond = new LibrarySample(0, "永", "楷书", "王羲之", 0, 10, 10, 4, blob.Length);
         Assert.Throws<InvalidOperationException>(() => VectorLibrary.CreateFromRawSamples(blob, [beyond]).ReadBezierRings(beyond));
+    }
+
+    [Fact]
+    public void PrintedFallback_DrawsAPunctuationMarkOutsideTheZoneTableInsideItsCell()
+    {
+        using Bitmap dash = GlyphArtwork.RenderTextGlyph("-", 72, "楷书");
+        List<int> inkRows = Enumerable.Range(0, dash.Height)
+            .Where(row => Enumerable.Range(0, dash.Width).Any(column => dash.GetPixel(column, row).GetBrightness() < 0.5f)).ToList();
+        Assert.NotEmpty(inkRows);
+        Assert.InRange(inkRows.Average(), dash.Height / 4f, dash.Height * 3 / 4f);
     }
 
     [Theory]

@@ -329,7 +329,7 @@ internal static class GlyphArtwork
         };
     }
 
-    /// <summary>按字体 ascent/descent 返回相对基线（baseline=0）的统一 bounds，用于未归类的标点。</summary>
+    /// <summary>按字体 ascent/descent 返回相对行顶（AddString 原点 y=0）的统一 bounds，用于未归类的标点。</summary>
     private static RectangleF MeasureLiteralBounds(Font font)
     {
         try
@@ -342,8 +342,8 @@ internal static class GlyphArtwork
             }
             var ascent = font.Size * family.GetCellAscent(font.Style) / emHeight;
             var descent = font.Size * family.GetCellDescent(font.Style) / emHeight;
-            // Graphics 字面量（baseline=0）：glyph 顶=−ascent，底=+descent。这里返回相对 baseline 的顶/高。
-            var top = -ascent;
+            // AddString 以行顶为原点：行顶=0，基线=ascent，底=ascent+descent。这里返回相对行顶的顶/高。
+            var top = 0f;
             var height = ascent + descent;
             if (height <= 0f)
             {
