@@ -288,6 +288,15 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
             }
         }
 
+        // Zoomed in twice, a dragged glyph keeps up with the cursor.
+        Field<TrackBar>(dialog, "_zoomTrackBar").Value = 2;
+        before = canvas.Items[1].DrawRect;
+        x = (int)(before.X + before.Width / 2 + canvas.AutoScrollPosition.X);
+        y = (int)(before.Y + before.Height / 2 + canvas.AutoScrollPosition.Y);
+        Raise(canvas, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+        Raise(canvas, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, x + 12, y + 8, 0));
+        Raise(canvas, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, x + 12, y + 8, 0));
+        Assert.Equal(before.Location + new SizeF(12, 8), canvas.Items[1].DrawRect.Location);
     }
 
     [Fact]

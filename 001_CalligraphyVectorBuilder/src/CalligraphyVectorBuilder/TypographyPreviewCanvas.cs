@@ -275,8 +275,9 @@ internal sealed class TypographyPreviewCanvas : Panel
         }
 
         var location = new PointF(e.X - AutoScrollPosition.X, e.Y - AutoScrollPosition.Y);
-        float deltaX = location.X - _dragStartPoint.X;
-        float deltaY = location.Y - _dragStartPoint.Y;
+        // 偏移量按未缩放的单位保存，屏幕位移要先除以缩放倍率。
+        float deltaX = (location.X - _dragStartPoint.X) / _zoom;
+        float deltaY = (location.Y - _dragStartPoint.Y) / _zoom;
         var item = _items[_selectedIndex];
         item.OffsetX = ClampOffset(_dragStartOffsetX[_selectedIndex] + deltaX);
         item.OffsetY = ClampOffset(_dragStartOffsetY[_selectedIndex] + deltaY);
