@@ -5,10 +5,3 @@ enum PreprocessMode
     TransparentBackground,
     LightGrayPixels
 }
-
-enum TypographyPreviewItemKind
-{
-    Glyph,
-    Blank,
-    NewLine
-}

@@ -1,5 +1,12 @@
 namespace CalligraphyVectorBuilder;
 
+enum TypographyPreviewItemKind
+{
+    Glyph,
+    Blank,
+    NewLine
+}
+
 internal sealed class TypographyPreviewItem : IDisposable
 {
     private readonly string _text;
