@@ -48,11 +48,11 @@ internal sealed class DatabaseBuilder
 
         PopulateSampleDataLengths(samples);
 
-        long offset = 0;
+        long contourOffset = 0;
         foreach (DatabaseSampleRecord sample in samples)
         {
-            sample.ContourSampleDataOffset = offset;
-            offset += sample.ContourSampleDataLength;
+            sample.ContourSampleDataOffset = contourOffset;
+            contourOffset += sample.ContourSampleDataLength;
         }
 
         long bezierOffset = 0;
@@ -67,20 +67,20 @@ internal sealed class DatabaseBuilder
 
         WriteDatabase(
             contourOutputPath,
-            1,
+            (uint)VectorLibraryKind.Contour,
             stringPoolSection,
             characterTableSection,
             fontTableSection,
             artistTableSection,
             sampleIdListSection,
             contourSampleIndexSection,
-            offset,
+            contourOffset,
             samples,
             shardData => SampleBinarySerializer.ExtractContourSampleData(shardData));
 
         WriteDatabase(
             bezierOutputPath,
-            2,
+            (uint)VectorLibraryKind.Bezier,
             stringPoolSection,
             characterTableSection,
             fontTableSection,
@@ -140,15 +140,15 @@ internal sealed class DatabaseBuilder
 
     private static void AssignSampleSequences(List<DatabaseSampleRecord> samples)
     {
-        string? currentCharacter = null;
+        string? currentKey = null;
         ushort sequence = 0;
         foreach (DatabaseSampleRecord sample in samples)
         {
             string compoundKey = sample.Character + "\u001F" + sample.Font + "\u001F" + sample.Artist;
-            if (!string.Equals(currentCharacter, compoundKey, StringComparison.Ordinal))
+            if (!string.Equals(currentKey, compoundKey, StringComparison.Ordinal))
             {
                 sequence = 0;
-                currentCharacter = compoundKey;
+                currentKey = compoundKey;
             }
 
             sample.SampleSequence = sequence;
@@ -343,7 +343,7 @@ internal sealed class DatabaseBuilder
         }
 
         const int headerSize = 8 + 2 + 2 + 4 + 4 + 4 + 4 + 4 + 4 + 7 * 16;
-        ulong offset = (ulong)headerSize;
+        ulong offset = headerSize;
         SectionInfo stringPoolInfo = new SectionInfo(offset, (ulong)stringPoolSection.Length);
         offset += (ulong)stringPoolSection.Length;
         SectionInfo characterInfo = new SectionInfo(offset, (ulong)characterTableSection.Length);
@@ -433,15 +433,15 @@ internal sealed class DatabaseBuilder
 
     private static SourceImageInfo ReadSource(BinaryReader reader)
     {
+        string fullPath = reader.ReadString();
+        string relativePath = reader.ReadString();
         string character = reader.ReadString();
-        string divination = reader.ReadString();
         string font = reader.ReadString();
         string artist = reader.ReadString();
         string fileName = reader.ReadString();
-        string relativePath = reader.ReadString();
         long fileSize = reader.ReadInt64();
         long lastWriteTimeUtcTicks = reader.ReadInt64();
-        return new SourceImageInfo(character, divination, font, artist, fileName, relativePath, fileSize, lastWriteTimeUtcTicks);
+        return new SourceImageInfo(fullPath, relativePath, character, font, artist, fileName, fileSize, lastWriteTimeUtcTicks);
     }
 
     private static uint ReadSectionCount(byte[] section)

@@ -151,11 +151,11 @@ internal static class LibraryBinReader
             p += 2;
             ushort bb = BitConverter.ToUInt16(data, (int)p);
             p += 2;
-            ushort ring = BitConverter.ToUInt16(data, (int)p);
+            ushort ringCount = BitConverter.ToUInt16(data, (int)p);
             p += 2;
             ushort flags = BitConverter.ToUInt16(data, (int)p);
             p += 2;
-            p += 4; // 预留
+            p += 4; // 文件名与相对路径的字符串编号、像素校验和
             p += 4;
             p += 4;
             uint checksum = BitConverter.ToUInt32(data, (int)p);
@@ -167,7 +167,7 @@ internal static class LibraryBinReader
             string artist = GetString(strings, artistId);
             artist = NormalizeArtistName(artist);
             samples.Add(new RawLibrarySample(GetString(strings, charId), GetString(strings, fontId), artist,
-                seq, w, h, bl, bt, br, bb, ring, flags, checksum, dataOffset, dataLength));
+                seq, w, h, bl, bt, br, bb, ringCount, flags, checksum, dataOffset, dataLength));
         }
         return samples;
     }

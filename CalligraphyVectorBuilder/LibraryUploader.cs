@@ -37,32 +37,32 @@ internal static class LibraryUploader
         string kindText = kind == VectorLibraryKind.Bezier ? "bezier" : "contour";
 
         int batchCount = (content.Samples.Count + BatchSize - 1) / BatchSize;
-        for (int b = 0; b < batchCount; b++)
+        for (int batch = 0; batch < batchCount; batch++)
         {
-            int start = b * BatchSize;
+            int start = batch * BatchSize;
             int end = Math.Min(start + BatchSize, content.Samples.Count);
-            var request = new ApiLibraryBatchRequest { Kind = kindText, Finalize = b == batchCount - 1 };
+            var request = new ApiLibraryBatchRequest { Kind = kindText, Finalize = batch == batchCount - 1 };
             for (int i = start; i < end; i++)
             {
-                RawLibrarySample s = content.Samples[i];
+                RawLibrarySample sample = content.Samples[i];
                 request.Samples.Add(new ApiLibrarySample
                 {
-                    Character = s.Character,
-                    Font = s.Font,
-                    Artist = s.Artist,
-                    Sequence = s.Sequence,
-                    Width = s.Width,
-                    Height = s.Height,
-                    BboxLeft = s.BboxLeft,
-                    BboxTop = s.BboxTop,
-                    BboxRight = s.BboxRight,
-                    BboxBottom = s.BboxBottom,
-                    RingCount = s.RingCount,
-                    Flags = s.Flags,
-                    ContourChecksum = s.ContourChecksum,
-                    Offset = s.DataOffset,
-                    Length = s.DataLength,
-                    Blob = Convert.ToBase64String(ReadBlob(content, s)),
+                    Character = sample.Character,
+                    Font = sample.Font,
+                    Artist = sample.Artist,
+                    Sequence = sample.Sequence,
+                    Width = sample.Width,
+                    Height = sample.Height,
+                    BboxLeft = sample.BboxLeft,
+                    BboxTop = sample.BboxTop,
+                    BboxRight = sample.BboxRight,
+                    BboxBottom = sample.BboxBottom,
+                    RingCount = sample.RingCount,
+                    Flags = sample.Flags,
+                    ContourChecksum = sample.ContourChecksum,
+                    Offset = sample.DataOffset,
+                    Length = sample.DataLength,
+                    Blob = Convert.ToBase64String(ReadBlob(content, sample)),
                 });
             }
             ApiLibraryBatchResponse? response = ApiClient.RequestJson<ApiLibraryBatchResponse>(HttpMethod.Post, "/api/admin/library/samples", request, true);
