@@ -370,8 +370,8 @@ internal sealed class RemoteGlyphLibrary : IGlyphLibrary
                 _libraryVersionResolved = true;
                 try
                 {
-                    ApiCountResponse? count = ApiClient.RequestAnonymous<ApiCountResponse>(HttpMethod.Get, "/api/glyph/count");
-                    _libraryVersion = count == null ? -1 : count.Count;
+                    ApiCountResponse? response = ApiClient.RequestAnonymous<ApiCountResponse>(HttpMethod.Get, "/api/glyph/count");
+                    _libraryVersion = response == null ? -1 : response.Count;
                 }
                 catch
                 {

@@ -224,7 +224,7 @@ internal sealed class ArtistOrderDialog : Form
 
     private static Panel CreateColorSwatch(SD.Color color)
     {
-        var swatch = new Panel
+        return new Panel
         {
             Width = 46,
             Height = 22,
@@ -233,7 +233,6 @@ internal sealed class ArtistOrderDialog : Form
             BackColor = ToOpaqueColor(color),
             Cursor = Cursors.Hand
         };
-        return swatch;
     }
 
     private static Label CreateColorHexLabel(SD.Color color) => new()

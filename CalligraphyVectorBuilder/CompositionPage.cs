@@ -222,7 +222,7 @@ namespace CalligraphyVectorBuilder
 
         private void OnComposeButtonClick(object? sender, EventArgs e)
         {
-            CommandUsageStore.RecordUsage("书法集字", CountCharacters(_textBox.Text));
+            CommandUsageStore.RecordUsage(CommandUsageStore.CompositionCommand, CountCharacters(_textBox.Text));
             RebuildLayout();
         }
 
@@ -318,7 +318,7 @@ namespace CalligraphyVectorBuilder
 
         private void OnPreviewButtonClick(object? sender, EventArgs e)
         {
-            CommandUsageStore.RecordUsage("模拟排版", CountCharacters(_textBox.Text));
+            CommandUsageStore.RecordUsage(CommandUsageStore.TypographyPreviewCommand, CountCharacters(_textBox.Text));
             if (!EnsureLibrary(out var error))
             {
                 _statusLabel.Text = error;
@@ -464,7 +464,7 @@ namespace CalligraphyVectorBuilder
                 var usage = new Dictionary<string, int>(StringComparer.Ordinal);
                 var zoom = Zoom;
                 var cellWidth = GlyphSize * zoom;
-                var cellHeight = GlyphSize * zoom + 22 * zoom;
+                var cellHeight = GlyphSize * zoom + GlyphBoard.CaptionHeight * zoom;
                 var cellGap = CellGap * zoom;
                 var boardPadding = BoardPadding * zoom;
                 var spaceWidth = SpaceWidth * zoom;
@@ -687,7 +687,7 @@ namespace CalligraphyVectorBuilder
 
         private Control CreateClickableGlyphCell(IGlyphLibrary library, string glyph, int characterIndex, Bitmap image, string caption, LibrarySample? sample, int zoom)
         {
-            var cell = GlyphBoard.CreateGlyphCell(image, caption, GlyphSize * zoom, 22 * zoom, 8F * zoom);
+            var cell = GlyphBoard.CreateGlyphCell(image, caption, GlyphSize * zoom, GlyphBoard.CaptionHeight * zoom, 8F * zoom);
             cell.Cursor = Cursors.Hand;
             EventHandler onClick = (_, _) => OnGlyphCellClick(library, glyph, characterIndex, sample);
             cell.Click += onClick;
@@ -793,16 +793,16 @@ namespace CalligraphyVectorBuilder
 
         private static List<string> BuildArtistPriorityOrder(IGlyphLibrary library)
         {
-            var albums = library.Artists;
+            var artists = library.Artists;
             var ordered = new List<string>();
             foreach (var artist in ArtistOrderStore.Load())
             {
-                if (albums.Contains(artist, StringComparer.Ordinal) && !ordered.Contains(artist, StringComparer.Ordinal))
+                if (artists.Contains(artist, StringComparer.Ordinal) && !ordered.Contains(artist, StringComparer.Ordinal))
                 {
                     ordered.Add(artist);
                 }
             }
-            foreach (var artist in albums)
+            foreach (var artist in artists)
             {
                 if (!ordered.Contains(artist, StringComparer.Ordinal))
                 {
@@ -956,7 +956,7 @@ namespace CalligraphyVectorBuilder
                     return pair.Key;
                 }
             }
-            return "全部";
+            return FontOptionAliases.AllFontsOption;
         }
     }
 }

@@ -100,7 +100,7 @@ internal sealed class DictionaryPage : UserControl
 
         showButton.Click += (_, _) =>
         {
-            CommandUsageStore.RecordUsage("字典查询", 1);
+            CommandUsageStore.RecordUsage(CommandUsageStore.DictionaryQueryCommand, 1);
             RebuildLayout();
         };
         _inputTextBox.KeyDown += OnInputKeyDown;
@@ -258,7 +258,7 @@ internal sealed class DictionaryPage : UserControl
             var font = GetSelectedFont();
             var imageSize = _sizeTrackBar.Value;
             var cellWidth = imageSize;
-            var cellHeight = imageSize + 22;
+            var cellHeight = imageSize + GlyphBoard.CaptionHeight;
             var found = 0;
             var missing = 0;
 
@@ -300,7 +300,7 @@ internal sealed class DictionaryPage : UserControl
             if (samples.Count == 0)
             {
                 _board.PlaceCell(GlyphBoard.CreateHintLabel("（该字暂无此字体样本）", paragraphWidth), padding, top);
-                top += 22 + gap + 6;
+                top += GlyphBoard.CaptionHeight + gap + 6;
                 missing++;
                 continue;
             }
@@ -316,7 +316,7 @@ internal sealed class DictionaryPage : UserControl
 
                 var image = GlyphArtwork.RenderBezierRings(library.ReadBezierRings(sample), imageSize);
                 var cell = GlyphBoard.CreateGlyphCell(image, ArtistDisplayMap.ToDisplay(sample.Artist),
-                    imageSize, 22, 8f);
+                    imageSize, GlyphBoard.CaptionHeight, 8f);
                 _board.PlaceCell(cell, left, top);
                 left += cellWidth + gap;
                 found++;
@@ -348,7 +348,7 @@ internal sealed class DictionaryPage : UserControl
             if (samples.Count == 0)
             {
                 _board.PlaceCell(GlyphBoard.CreateHintLabel("（未收录）", cellWidth), columnLeft, columnTop);
-                columnTop += 22 + gap;
+                columnTop += GlyphBoard.CaptionHeight + gap;
                 missing++;
             }
             else
@@ -357,7 +357,7 @@ internal sealed class DictionaryPage : UserControl
                 {
                     var image = GlyphArtwork.RenderBezierRings(library.ReadBezierRings(sample), imageSize);
                     var cell = GlyphBoard.CreateGlyphCell(image, ArtistDisplayMap.ToDisplay(sample.Artist),
-                        imageSize, 22, 8f);
+                        imageSize, GlyphBoard.CaptionHeight, 8f);
                     _board.PlaceCell(cell, columnLeft, columnTop);
                     columnTop += cellHeight + gap;
                     found++;
@@ -406,7 +406,7 @@ internal sealed class DictionaryPage : UserControl
             }
         }
 
-        return "全部";
+        return FontOptionAliases.AllFontsOption;
     }
 
     private static string CollectCharacters(string text)

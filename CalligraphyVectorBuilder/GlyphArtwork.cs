@@ -60,8 +60,7 @@ internal static class GlyphArtwork
             return CreateBlankBitmap(size, Color.White);
         }
 
-        var bitmap = RenderPath(path, path.GetBounds(), size, fillColor, outlineColor, Color.White);
-        return bitmap;
+        return RenderPath(path, path.GetBounds(), size, fillColor, outlineColor, Color.White);
     }
 
     public static Bitmap RenderBezierRingsTransparent(IReadOnlyList<BezierRing> rings, int cellSize, Color fillColor, Color outlineColor, float? outlineWidth = null)

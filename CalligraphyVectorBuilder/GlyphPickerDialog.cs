@@ -187,7 +187,7 @@ internal sealed class GlyphPickerDialog : Form
             }
         }
 
-        return "全部";
+        return FontOptionAliases.AllFontsOption;
     }
 
     private void OnFontChanged(object? sender, EventArgs e)
@@ -229,7 +229,7 @@ internal sealed class GlyphPickerDialog : Form
                 GlyphArtwork.RenderBezierRings(rings, GlyphSize),
                 ArtistDisplayMap.ToDisplay(sample.Artist),
                 GlyphSize,
-                22,
+                GlyphBoard.CaptionHeight,
                 8f);
             cell.Margin = new Padding(4);
 

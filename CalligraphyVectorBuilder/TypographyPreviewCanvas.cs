@@ -347,7 +347,7 @@ internal sealed class TypographyPreviewCanvas : Panel
 
     private float ClampTrailingOffset(float value)
     {
-        return Math.Clamp(value, -(float)GlyphSize, (float)GlyphSize);
+        return Math.Clamp(value, -GlyphSize, GlyphSize);
     }
 
     /// <summary>
@@ -355,7 +355,7 @@ internal sealed class TypographyPreviewCanvas : Panel
     /// </summary>
     private int ComputeTrailingSlotShift(TypographyPreviewItem item)
     {
-        float glyphSize = (float)GlyphSize;
+        float glyphSize = GlyphSize;
         float scaledSize = glyphSize * item.Scale;
         // 移出方向的溢出量：横排看 OffsetX，竖排看 OffsetY。
         float overflow = VerticalLayout
@@ -363,10 +363,10 @@ internal sealed class TypographyPreviewCanvas : Panel
             : item.OffsetX + (scaledSize - glyphSize) * 0.5f;
         if (overflow >= 0f)
         {
-            return (int)Math.Floor((double)(overflow / glyphSize));
+            return (int)Math.Floor(overflow / glyphSize);
         }
 
-        return (int)Math.Ceiling((double)(overflow / glyphSize));
+        return (int)Math.Ceiling(overflow / glyphSize);
     }
 
     private void UpdateLayoutCore()
@@ -496,7 +496,7 @@ internal sealed class TypographyPreviewCanvas : Panel
             var currentColumn = 0;
             var currentShift = 0;
             var currentOffset = 0f;
-            var lineMaxRow = int.MinValue;
+            var previousRow = int.MinValue;
 
             foreach (var item in _items)
             {
@@ -517,10 +517,10 @@ internal sealed class TypographyPreviewCanvas : Panel
                 var pendingColumn = Math.Max(0, currentColumn + currentShift);
                 var row = rows + pendingColumn / maxColumns;
                 var column = pendingColumn % maxColumns;
-                if (row != lineMaxRow)
+                if (row != previousRow)
                 {
                     currentOffset = 0f;
-                    lineMaxRow = row;
+                    previousRow = row;
                 }
 
                 var baseRect = new RectangleF(
@@ -647,8 +647,8 @@ internal sealed class TypographyPreviewCanvas : Panel
 
             // 缓存按像素与轮廓线宽复用。
             var pixelSize = Math.Max(16, (int)Math.Ceiling(item.DrawRect.Width));
-            float preOutlineWidth = Math.Max(1f, GlyphSize * 0.012f);
-            var glyphImage = item.GetImage(pixelSize, preOutlineWidth);
+            float outlineWidth = Math.Max(1f, GlyphSize * 0.012f);
+            var glyphImage = item.GetImage(pixelSize, outlineWidth);
             graphics.DrawImage(glyphImage, item.DrawRect);
         }
 

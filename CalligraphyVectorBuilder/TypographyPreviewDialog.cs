@@ -591,13 +591,13 @@ internal sealed class TypographyPreviewDialog : Form
     /// </summary>
     private static GraphicsPath? CreateItemPath(TypographyPreviewItem item, out float scale, out PointF offset)
     {
-        int orig = Math.Max(16, (int)Math.Ceiling(item.DrawRect.Width));
+        int pixelSize = Math.Max(16, (int)Math.Ceiling(item.DrawRect.Width));
         GraphicsPath? path = item.Rings is not null
-            ? GlyphArtwork.CreateBezierRingsPath(item.Rings, orig)
-            : GlyphArtwork.CreateTextGlyphPath(item.Text, orig, item.FontOption);
+            ? GlyphArtwork.CreateBezierRingsPath(item.Rings, pixelSize)
+            : GlyphArtwork.CreateTextGlyphPath(item.Text, pixelSize, item.FontOption);
 
         offset = item.DrawRect.Location;
-        scale = item.DrawRect.Width > 0 ? item.DrawRect.Width / orig : 1f;
+        scale = item.DrawRect.Width > 0 ? item.DrawRect.Width / pixelSize : 1f;
         return path;
     }
 
@@ -1019,7 +1019,7 @@ internal sealed class TypographyPreviewDialog : Form
         for (int i = 0; i < itemStates.Count; i++)
         {
             TypographyPreviewItem item = _items[i];
-            item.Scale = Math.Clamp(itemStates[i].scale, 0.25f, 4f);
+            item.Scale = Math.Clamp(itemStates[i].scale, TypographyPreviewCanvas.MinScale, TypographyPreviewCanvas.MaxScale);
             item.OffsetX = itemStates[i].offsetX;
             item.OffsetY = itemStates[i].offsetY;
             item.TrailingSlotShift = itemStates[i].slotShift;
