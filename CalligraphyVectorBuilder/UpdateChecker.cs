@@ -81,7 +81,7 @@ internal static class UpdateChecker
     /// </summary>
     private static readonly string[] ExcludedDirectories =
     [
-        ".update",
+        StagingDirectoryName,
         ".git",
         "obj"
     ];
@@ -100,7 +100,7 @@ internal static class UpdateChecker
         return Path.Combine(installRoot, StagingDirectoryName);
     }
 
-    /// <summary>暂存目录下存放下载解压文件的子目录。</summary>
+    /// <summary>暂存目录下存放下载文件的子目录。</summary>
     public static string GetStagingFilesRoot(string installRoot)
     {
         return Path.Combine(GetStagingRoot(installRoot), "files");
@@ -254,19 +254,19 @@ internal static class UpdateChecker
     /// <summary>
     /// 补丁元数据会被追加到程序目录，拒绝绝对路径和跳出安装根目录的路径。
     /// </summary>
-    private static bool IsUnsafeRelativePath(string subDirectory)
+    private static bool IsUnsafeRelativePath(string relativePath)
     {
-        if (subDirectory.Length == 0)
+        if (relativePath.Length == 0)
         {
             return false;
         }
 
-        if (Path.IsPathRooted(subDirectory) || subDirectory.Contains(':'))
+        if (Path.IsPathRooted(relativePath) || relativePath.Contains(':'))
         {
             return true;
         }
 
-        foreach (var segment in subDirectory.Split('\\'))
+        foreach (var segment in relativePath.Split('\\'))
         {
             if (segment == "..")
             {
