@@ -1,7 +1,7 @@
 namespace CalligraphyVectorBuilder;
 
 /// <summary>
-/// 从识别接口返回的链接下载图片，返回图片原始字节和文件后缀。
+/// 从图片链接下载图片，返回图片原始字节和文件后缀。
 /// 使用程序自带的同一个 HttpClient。
 /// </summary>
 internal static class AiImageDownloader
@@ -21,14 +21,12 @@ internal static class AiImageDownloader
         }
 
         var contentType = response.Content.Headers.ContentType?.MediaType ?? string.Empty;
-        var extension = ResolveExtension(contentType, url);
-        return (bytes, extension);
+        return (bytes, ResolveExtension(contentType, url));
     }
 
     public static string ResolveExtension(string mediaType, string url)
     {
-        var lowerType = mediaType.ToLowerInvariant();
-        switch (lowerType)
+        switch (mediaType.ToLowerInvariant())
         {
             case "image/jpeg":
             case "image/jpg":

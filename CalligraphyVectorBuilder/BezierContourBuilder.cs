@@ -145,10 +145,9 @@ internal static class BezierContourBuilder
             targetPoints = Math.Max(4, (int)Math.Round(rawPoints.Count * 0.14f));
         }
 
-        List<PointF> sampled = ResampleClosedRing(rawPoints, targetPoints);
+        List<PointF> smoothed = ResampleClosedRing(rawPoints, targetPoints);
 
         int passes = 1 + (int)Math.Round(smooth * 2f);
-        var smoothed = sampled;
         for (int pass = 0; pass < passes; pass++)
         {
             smoothed = SmoothClosedRing(smoothed);

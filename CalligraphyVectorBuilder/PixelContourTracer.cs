@@ -24,8 +24,7 @@ internal static class PixelContourTracer
                 continue;
             }
 
-            ContourRing ring = TraceSingleRing(index, edges, outgoing, visited);
-            rings.Add(ring);
+            rings.Add(TraceSingleRing(index, edges, outgoing, visited));
         }
 
         rings.Sort((a, b) =>

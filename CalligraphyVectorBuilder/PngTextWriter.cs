@@ -5,7 +5,7 @@ using System.Text;
 namespace CalligraphyVectorBuilder;
 
 /// <summary>
-/// 把切割脚本须知文本写进 PNG 的 iTXt 文本块（keyword = Description）。
+/// 把单字说明文本写进 PNG 的 iTXt 文本块（keyword = Description）。
 /// 手工把 iTXt 块插到 IEND 之前。
 /// </summary>
 internal static class PngTextWriter
@@ -16,8 +16,7 @@ internal static class PngTextWriter
     {
         using var ms = new MemoryStream();
         image.Save(ms, ImageFormat.Png);
-        var bytes = InsertTextChunk(ms.ToArray(), Keyword, description);
-        File.WriteAllBytes(path, bytes);
+        File.WriteAllBytes(path, InsertTextChunk(ms.ToArray(), Keyword, description));
     }
 
     private static byte[] InsertTextChunk(byte[] png, string keyword, string description)
