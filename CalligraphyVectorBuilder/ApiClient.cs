@@ -57,7 +57,7 @@ internal static class ApiClient
             MachineCode = MachineIdentity.GetMachineCode()
         };
 
-        HttpResponseMessage response;
+        HttpResponseMessage? response = null;
         string text;
         try
         {
@@ -66,6 +66,7 @@ internal static class ApiClient
         }
         catch (Exception ex)
         {
+            response?.Dispose();
             error = "无法连接中间服务器 " + BaseUrl + "：" + ex.Message;
             return false;
         }
@@ -107,7 +108,7 @@ internal static class ApiClient
 
         for (int attempt = 0; attempt < attempts; attempt++)
         {
-            HttpResponseMessage response;
+            HttpResponseMessage? response = null;
             string text;
             try
             {
@@ -116,6 +117,7 @@ internal static class ApiClient
             }
             catch (Exception ex)
             {
+                response?.Dispose();
                 throw new InvalidOperationException("无法连接中间服务器 " + BaseUrl + "：" + ex.Message);
             }
 
