@@ -50,7 +50,7 @@ internal sealed class UpdatePlanItem
     public string LocalMd5 { get; }
 
     /// <summary>本地不存在该文件则为新增项。</summary>
-    public bool IsNew => LocalMd5.Length == 0;
+    public bool IsNew => !File.Exists(LocalPath);
 }
 
 /// <summary>

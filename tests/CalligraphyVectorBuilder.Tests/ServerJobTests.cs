@@ -175,6 +175,8 @@ public sealed class ServerJobTests : IDisposable
         string install = Folder("install", ("CalligraphyVectorBuilder.exe", "exe v1"), ("data/words.txt", "same"));
         List<UpdatePlanItem> plan = UpdateChecker.BuildPlan(install, UpdateChecker.LoadRemoteManifest(), null);
         Assert.Equal("CalligraphyVectorBuilder.exe", Assert.Single(plan).Record.FileName);
+        File.WriteAllText(Path.Combine(install, "data", "words.txt"), "changed size");
+        Assert.All(UpdateChecker.BuildPlan(install, UpdateChecker.LoadRemoteManifest(), null), item => Assert.False(item.IsNew));
 
         string staging = UpdateChecker.GetStagingFilesRoot(install);
         UpdateDownloadResult result = UpdateDownloader.Download(plan, staging, _ => { }, () => false);
