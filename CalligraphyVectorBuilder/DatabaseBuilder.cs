@@ -9,6 +9,9 @@ internal sealed class DatabaseBuilder
         _shardStore = shardStore;
     }
 
+    /// <summary>合并时因损坏或无法读取而跳过的分片数。</summary>
+    public int SkippedShardCount { get; private set; }
+
     public void Build(string contourOutputPath, string bezierOutputPath)
     {
         List<DatabaseSampleRecord> samples = LoadSamples();
@@ -109,6 +112,7 @@ internal sealed class DatabaseBuilder
             }
             catch
             {
+                SkippedShardCount++;
             }
         }
 

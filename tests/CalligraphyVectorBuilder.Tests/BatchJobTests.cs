@@ -248,10 +248,12 @@ public sealed class BatchJobTests : IDisposable
         MakeImage(Src("一", "一-楷书-甲.png"));
         var shards = new ShardStore(Directory.CreateDirectory(_work).FullName);
         shards.Save(new ImageVectorizer(250).Process(SourceImageInfo.Parse(_source, Src("一", "一-楷书-甲.png"))).Shard);
+        File.WriteAllText(Path.Combine(_work, "shards", "broken.bin"), "not a shard");
         using var driver = new WindowDriver(_work);
         SetField(driver.Window, "_addMissingDirectory", folder);
 
         Run("RunAddMissingGlyph", driver.Window, _options);
+        Assert.Contains(driver.Messages, message => message.Contains("跳过无法读取的分片 1 个"));
         Assert.Equal(new[] { "一/楷书", "龙/楷书", "龙/行书" },
             LibraryBinReader.Read(_options.OutputBezierFilePath).Samples.Select(s => $"{s.Character}/{s.Font}").OrderBy(s => s, StringComparer.Ordinal));
 
@@ -397,6 +399,8 @@ public sealed class BatchJobTests : IDisposable
 
         public List<string> Dialogs { get; } = new();
 
+        public List<string> Messages { get; } = new();
+
         public void Dispose()
         {
             _timer.Dispose();
@@ -408,6 +412,7 @@ public sealed class BatchJobTests : IDisposable
             foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f != Window).ToList())
             {
                 Dialogs.Add(form.Text);
+                Messages.Add(form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string ?? string.Empty);
                 form.DialogResult = Answer;
                 form.Close();
             }
