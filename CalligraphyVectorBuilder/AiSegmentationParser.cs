@@ -253,6 +253,21 @@ internal static class AiSegmentationParser
     {
         glyph = string.Empty;
         x1 = y1 = x2 = y2 = 0;
+        try
+        {
+            // 合法的 JSON 字对象按字段取框，免得把序号等其它数字当成坐标。
+            using var document = JsonDocument.Parse(block);
+            if (document.RootElement.ValueKind == JsonValueKind.Object && TryReadBoxValues(document.RootElement, out x1, out y1, out x2, out y2))
+            {
+                glyph = ReadText(document.RootElement);
+                return true;
+            }
+        }
+        catch (JsonException)
+        {
+            // 不是合法 JSON 时按文本逐个读数。
+        }
+
         var cleaned = block;
         foreach (var symbol in StandardRemovedSymbols)
         {

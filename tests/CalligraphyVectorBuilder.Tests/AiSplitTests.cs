@@ -113,6 +113,10 @@ public sealed class AiSplitTests : IDisposable
         var boxes = AiSegmentationParser.Parse(answer, new Size(300, 260));
 
         Assert.Equal([("床", new Rectangle(200, 20, 60, 70)), ("前", new Rectangle(40, 30, 50, 50))], boxes.Select(box => (box.Text, box.Bounds)));
+
+        // Another number in a glyph object is not part of its box.
+        var indexed = AiSegmentationParser.Parse("[{\"index\": 1, \"text\": \"床\", \"bbox\": [200, 20, 260, 90]}]", new Size(300, 260));
+        Assert.Equal(("床", new Rectangle(200, 20, 60, 70)), indexed.Select(box => (box.Text, box.Bounds)).Single());
     }
 
     [Theory]
