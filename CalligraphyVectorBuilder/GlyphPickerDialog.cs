@@ -249,9 +249,9 @@ internal sealed class GlyphPickerDialog : Form
         _board.ResumeLayout(true);
         UpdateCellColors();
 
-        _statusLabel.Text = samples.Count == 0
+        _statusLabel.Text = _cells.Count == 0
             ? $"“{_character}”在“{fontName}”书体下没有可选的矢量字，请切换字体。"
-            : $"“{_character}”    书体：{fontName}    候选：{samples.Count} 个。金色为当前使用，单击预览（颜色加深），双击或点“确定”应用。";
+            : $"“{_character}”    书体：{fontName}    候选：{_cells.Count} 个。金色为当前使用，单击预览（颜色加深），双击或点“确定”应用。";
     }
 
     private void ClearCandidates()

@@ -382,6 +382,9 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
         var blob = new byte[] { 1, 2, 3, 4, 5, 6 };
         var beyond = new LibrarySample(0, "永", "楷书", "王羲之", 0, 10, 10, 4, blob.Length);
         Assert.Throws<InvalidOperationException>(() => VectorLibrary.CreateFromRawSamples(blob, [beyond]).ReadBezierRings(beyond));
+
+        using var picker = new GlyphPickerDialog(VectorLibrary.CreateFromRawSamples(blob, [beyond]), "永", "楷书", null);
+        Assert.Contains("没有可选的矢量字", Field<Label>(picker, "_statusLabel").Text);
     }
 
     [Fact]
