@@ -513,14 +513,28 @@ internal sealed class TypographyPreviewDialog : Form
         }
 
         using Bitmap image = _canvas.ExportImage();
-        string targetPath = EnsureUniquePath(dialog.FileName);
+        // 对话框已就覆盖已有文件征得同意，按所选文件名保存。
+        string targetPath = dialog.FileName;
         ImageFormat format = Path.GetExtension(targetPath).ToLowerInvariant() switch
         {
             ".bmp" => ImageFormat.Bmp,
             ".jpg" or ".jpeg" => ImageFormat.Jpeg,
             _ => ImageFormat.Png
         };
-        image.Save(targetPath, format);
+        try
+        {
+            image.Save(targetPath, format);
+        }
+        catch (Exception ex)
+        {
+            // GDI+ 写入失败时抛出的异常类型因平台而异。
+            _ = MessageBox.Show(
+                this,
+                $"无法写入文件，可能已被其它程序打开或占用：\r\n{targetPath}\r\n\r\n{ex.Message}",
+                "保存排版图片",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Warning);
+        }
     }
 
     /// <summary>

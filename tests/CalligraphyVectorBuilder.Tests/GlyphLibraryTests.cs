@@ -297,6 +297,18 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
         Raise(canvas, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, x + 12, y + 8, 0));
         Raise(canvas, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, x + 12, y + 8, 0));
         Assert.Equal(before.Location + new SizeF(12, 8), canvas.Items[1].DrawRect.Location);
+
+        // 保存排版图片 writes over the chosen file once the overwrite is confirmed, and reports a file it cannot write.
+        string png = Path.Combine(_fixture.Root, "layout.png");
+        File.WriteAllText(png, "old");
+        SaveLayoutImage(dialog, png);
+        using (var image = new Bitmap(png))
+        {
+            Assert.True(image.Width > 0);
+        }
+
+        Assert.False(File.Exists(Path.Combine(_fixture.Root, "layout_1.png")));
+        Assert.Contains("无法写入文件", SaveLayoutImage(dialog, "/proc/layout.png"));
     }
 
     [Fact]
@@ -437,12 +449,12 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
             .OrderBy(c => c.Top).ThenBy(c => c.Left)
             .Select(c => c.Controls.OfType<Label>().Single().Text).ToList();
 
-    private static void WhenDialogOpens<T>(Action<T> act) where T : Form
+    private static void WhenDialogOpens<T>(Action<T> act, Func<T, bool>? match = null) where T : Form
     {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            T? dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+            T? dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (match == null || match(f)));
             if (dialog != null)
             {
                 timer.Stop();
@@ -452,6 +464,28 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
         };
         timer.Start();
     }
+
+    // Types the path into the save dialog, confirms it and the message box that follows, if any; returns that box's text.
+    private static string SaveLayoutImage(TypographyPreviewDialog dialog, string path)
+    {
+        string message = string.Empty;
+        WhenDialogOpens<Form>(save =>
+        {
+            WhenDialogOpens<Form>(box =>
+            {
+                message = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box)!;
+                Descendants(box).OfType<Button>().First(b => b.Text == "OK").PerformClick();
+            }, f => f != save && f != dialog);
+            Descendants(save).OfType<ComboBox>().Single(c => c.Text.EndsWith(".png")).Text = path;
+            Descendants(save).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+        }, f => f.Text == "保存排版图片");
+        Descendants(dialog).OfType<Button>().Single(b => b.Text == "保存排版图片").PerformClick();
+        return message;
+    }
+
+    private static int DisposedPagesListeningToTheLibrarySource() =>
+        ((EventHandler?)typeof(LibrarySourceSettings).GetField("Changed", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null))?
+            .GetInvocationList().Count(handler => handler.Target is Control { IsDisposed: true }) ?? 0;
 
     private static void Pump(Func<bool> until)
     {
