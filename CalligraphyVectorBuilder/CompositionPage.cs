@@ -184,6 +184,7 @@ namespace CalligraphyVectorBuilder
         {
             if (disposing)
             {
+                LibrarySourceSettings.Changed -= OnLibrarySourceSettingsChanged;
                 _refreshTimer.Dispose();
             }
             base.Dispose(disposing);
@@ -486,7 +487,8 @@ namespace CalligraphyVectorBuilder
                 for (var index = 0; index < text.Length; index++)
                 {
                     var ch = text[index];
-                    if (ch == '\r')
+                    // 扩展区生僻字的代理对随高位代理项成为一个字，低位代理项跳过。
+                    if (ch == '\r' || char.IsLowSurrogate(ch))
                     {
                         continue;
                     }
@@ -515,7 +517,7 @@ namespace CalligraphyVectorBuilder
                         y += cellHeight + cellGap;
                     }
 
-                    var glyph = ch.ToString();
+                    var glyph = char.IsSurrogatePair(text, index) ? text.Substring(index, 2) : ch.ToString();
                     var sample = ResolveSample(library, glyph, font, index, artistOrder, usage);
                     Bitmap image;
                     string caption;
@@ -562,7 +564,7 @@ namespace CalligraphyVectorBuilder
 
             foreach (var ch in text)
             {
-                if (ch == '\r')
+                if (ch == '\r' || char.IsLowSurrogate(ch))
                 {
                     continue;
                 }
@@ -604,7 +606,7 @@ namespace CalligraphyVectorBuilder
             for (var index = 0; index < text.Length; index++)
             {
                 var ch = text[index];
-                if (ch == '\r')
+                if (ch == '\r' || char.IsLowSurrogate(ch))
                 {
                     continue;
                 }
@@ -629,7 +631,7 @@ namespace CalligraphyVectorBuilder
                     charsInColumn = 0;
                 }
 
-                var glyph = ch.ToString();
+                var glyph = char.IsSurrogatePair(text, index) ? text.Substring(index, 2) : ch.ToString();
                 var sample = ResolveSample(library, glyph, font, index, artistOrder, usage);
                 Bitmap image;
                 string caption;
@@ -747,7 +749,7 @@ namespace CalligraphyVectorBuilder
             for (var index = 0; index < text.Length; index++)
             {
                 var ch = text[index];
-                if (ch == '\r')
+                if (ch == '\r' || char.IsLowSurrogate(ch))
                 {
                     continue;
                 }
@@ -764,7 +766,7 @@ namespace CalligraphyVectorBuilder
                     continue;
                 }
 
-                var glyph = ch.ToString();
+                var glyph = char.IsSurrogatePair(text, index) ? text.Substring(index, 2) : ch.ToString();
                 var sample = ResolveSample(library, glyph, font, index, artistOrder, usage);
                 if (sample != null)
                 {
@@ -864,7 +866,7 @@ namespace CalligraphyVectorBuilder
             var count = 0;
             foreach (var ch in text)
             {
-                if (ch == '\r' || ch == '\n' || char.IsWhiteSpace(ch))
+                if (ch == '\r' || ch == '\n' || char.IsWhiteSpace(ch) || char.IsLowSurrogate(ch))
                 {
                     continue;
                 }

@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace CalligraphyVectorBuilder;
 
 internal sealed class DictionaryPage : UserControl
@@ -138,6 +136,16 @@ internal sealed class DictionaryPage : UserControl
         _ready = true;
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            LibrarySourceSettings.Changed -= OnLibrarySourceSettingsChanged;
+        }
+
+        base.Dispose(disposing);
+    }
+
     protected override void OnVisibleChanged(EventArgs e)
     {
         base.OnVisibleChanged(e);
@@ -248,7 +256,7 @@ internal sealed class DictionaryPage : UserControl
             _board.ClearCells();
 
             var characters = CollectCharacters(_inputTextBox.Text);
-            if (characters.Length == 0)
+            if (characters.Count == 0)
             {
                 _statusLabel.Text = $"轮廓库已载入：{library.SampleCount} 个样本，{library.Artists.Count} 位书法家。请输入文字后点击“显示”。";
                 _board.FinishLayout(0, 0);
@@ -280,7 +288,7 @@ internal sealed class DictionaryPage : UserControl
         }
     }
 
-    private void LayoutHorizontal(IGlyphLibrary library, string characters, string font,
+    private void LayoutHorizontal(IGlyphLibrary library, List<string> characters, string font,
         int imageSize, int cellWidth, int cellHeight, int gap, int padding,
         ref int found, ref int missing)
     {
@@ -328,7 +336,7 @@ internal sealed class DictionaryPage : UserControl
         _board.FinishLayout(0, top + padding);
     }
 
-    private void LayoutVertical(IGlyphLibrary library, string characters, string font,
+    private void LayoutVertical(IGlyphLibrary library, List<string> characters, string font,
         int imageSize, int cellWidth, int cellHeight, int gap, int padding,
         ref int found, ref int missing)
     {
@@ -409,24 +417,26 @@ internal sealed class DictionaryPage : UserControl
         return FontOptionAliases.AllFontsOption;
     }
 
-    private static string CollectCharacters(string text)
+    private static List<string> CollectCharacters(string text)
     {
-        var builder = new StringBuilder();
-        foreach (var character in text)
+        var characters = new List<string>();
+        for (var index = 0; index < text.Length; index++)
         {
+            var character = text[index];
             if (char.IsWhiteSpace(character) || char.IsControl(character))
             {
                 continue;
             }
 
-            builder.Append(character);
-            if (builder.Length >= MaxCharacterCount)
+            // 扩展区生僻字由一对代理项组成，按一个字查询。
+            characters.Add(char.IsSurrogatePair(text, index) ? text.Substring(index++, 2) : character.ToString());
+            if (characters.Count >= MaxCharacterCount)
             {
                 break;
             }
         }
 
-        return builder.ToString();
+        return characters;
     }
 
     private static readonly string[] FontOptions = ["行书", "楷书", "篆体", "隶书", "草书", "全部"];

@@ -121,6 +121,11 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
             Field<TrackBar>(page, "_sizeTrackBar").Value = 100;
             Field<Dictionary<string, RadioButton>>(page, "_fontButtons")["篆体"].Checked = true;
             Assert.Contains("已收录：2 幅", Field<Label>(page, "_statusLabel").Text);
+
+            // A character beyond the basic plane is one character.
+            Field<TextBox>(page, "_inputTextBox").Text = "\U00020000";
+            Call(page, "OnInputKeyDown", null, new KeyEventArgs(Keys.Enter));
+            Assert.Contains("未收录：1 个字", Field<Label>(page, "_statusLabel").Text);
         }
 
         using (Host(new DictionaryPage(), out DictionaryPage again))
@@ -129,6 +134,8 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
             Assert.Equal(100, Field<TrackBar>(again, "_sizeTrackBar").Value);
             Assert.True(Field<Dictionary<string, RadioButton>>(again, "_fontButtons")["篆体"].Checked);
         }
+
+        Assert.Equal(0, DisposedPagesListeningToTheLibrarySource());
     }
 
     [Fact]
@@ -177,6 +184,14 @@ public sealed class GlyphLibraryTests : IClassFixture<GlyphLibraryFixture>, IDis
 
         Field<RadioButton>(page, "_verticalRadio").Checked = true;
         Assert.Equal(5, Field<GlyphBoard>(page, "_board").Controls.Count);
+
+        Field<TextBox>(page, "_textBox").Text = "永\U00020000";
+        Descendants(page).OfType<Button>().Single(b => b.Text == "书法集字").PerformClick();
+        Assert.Contains("书法轮廓：1 幅    印刷体回退：1 个字", status.Text);
+        Assert.Equal("印刷体", Captions(page)[1]);
+
+        form.Dispose();
+        Assert.Equal(0, DisposedPagesListeningToTheLibrarySource());
     }
 
     [Fact]
