@@ -295,9 +295,8 @@ internal sealed class DictionaryPage : UserControl
         var paragraphWidth = Math.Max(cellWidth + gap, _board.ClientSize.Width - padding * 2 - SystemInformation.VerticalScrollBarWidth);
         var top = padding;
 
-        foreach (var character in characters)
+        foreach (var text in characters)
         {
-            var text = character.ToString();
             var samples = FontOptionAliases.Query(library, text, font);
 
             var header = GlyphBoard.CreateParagraphHeader(text);
@@ -343,9 +342,8 @@ internal sealed class DictionaryPage : UserControl
         var columnLeft = padding;
         var maxColumnBottom = padding;
 
-        foreach (var character in characters)
+        foreach (var text in characters)
         {
-            var text = character.ToString();
             var samples = FontOptionAliases.Query(library, text, font);
 
             var header = GlyphBoard.CreateParagraphHeader(text);

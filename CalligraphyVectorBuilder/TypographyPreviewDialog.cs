@@ -862,28 +862,6 @@ internal sealed class TypographyPreviewDialog : Form
         return text.Length > 0 ? text : "排版";
     }
 
-    private static string EnsureUniquePath(string path)
-    {
-        if (!File.Exists(path))
-        {
-            return path;
-        }
-
-        string directory = Path.GetDirectoryName(path) ?? string.Empty;
-        string name = Path.GetFileNameWithoutExtension(path);
-        string ext = Path.GetExtension(path);
-        for (int i = 1; i < 10000; i++)
-        {
-            string candidate = Path.Combine(directory, $"{name}_{i}{ext}");
-            if (!File.Exists(candidate))
-            {
-                return candidate;
-            }
-        }
-
-        return path;
-    }
-
     private string BuildCacheKey()
     {
         byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(_fontOption + "\x1f" + _sourceText));
